@@ -104,11 +104,11 @@ namespace LordeTo
             DllApi.SendRequest(
                 message: 4001,
                 flag: 8876,
-                version: 2,
-                varint32_2: 0,
-                content: content,
-                extra_data: extraData,
-                userid: -1
+                gameid: 2,
+                route: 0,
+                chanid: content,
+                signs: extraData,
+                tobInt: -1
             );
         }
 

@@ -9,7 +9,6 @@ using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using Newtonsoft.Json;
 using LordeTo.Models;
-using DllApi = LordeTo.DllApi.ForwardDllApi;
 
 namespace LordeTo
 {
