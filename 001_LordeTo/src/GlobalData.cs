@@ -108,6 +108,10 @@ namespace LordeTo
         private List<Models.ExclusiveNode> _exclusiveNodes;
         public List<Models.ExclusiveNode> ExclusiveNodes { get => _exclusiveNodes; set => Set(ref _exclusiveNodes, value); }
 
+        // 可购买独享的游戏（300192）
+        private List<TcpClientHandler.ExclusiveGameData> _exclusiveGameData;
+        public List<TcpClientHandler.ExclusiveGameData> ExclusiveGameData { get => _exclusiveGameData; set => Set(ref _exclusiveGameData, value); }
+
         private bool _isExclusiveMode;
         public bool IsExclusiveMode { get => _isExclusiveMode; set => Set(ref _isExclusiveMode, value); }
 

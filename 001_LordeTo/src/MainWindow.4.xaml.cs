@@ -421,7 +421,7 @@ namespace LordeTo
                             // The stop runs on a thread-pool task that is not awaited. The
                             // surrounding catch only sees errors raised while scheduling it, not
                             // failures inside StopAcceleration.
-                            await StopAcceleration();
+                            await AccelerationStopHandler.StopAcceleration();
                         });
                     }
                     catch (Exception)

@@ -16,7 +16,6 @@ using System.Windows.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using LordeTo;
-using LordeTo.Services;
 using LordeTo.Models;
 using Microsoft.Win32;
 using Rectangle = System.Windows.Shapes.Rectangle;

@@ -16,9 +16,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Diagnostics;
 using System.IO;
-using LordeTo.Commands;
 using LordeTo.Models;
-using LordeTo.Pages;
 
 namespace LordeTo
 {

@@ -414,10 +414,7 @@ namespace LordeTo
             // twice is harmless.
             handler = (s, config) => {
                 TcpClientHandler.OnPriceConfigUpdated -= handler;
-                if (config?.PriceItems != null)
-                {
-                    rechargeWindow.UpdatePriceConfig(config.PriceItems);
-                }
+                rechargeWindow.OnPriceConfigUpdated(s, config);
             };
 
             // Subscription happens before ShowDialog because ShowDialog blocks until the window

@@ -408,7 +408,7 @@ namespace LordeTo
         }
 
         // 访问价格配置的事件处理
-        private void OnPriceConfigUpdated(object sender, TcpClientHandler.RechargePriceConfig config)
+        internal void OnPriceConfigUpdated(object sender, TcpClientHandler.RechargePriceConfig config)
         {
             if (config == null)
             {

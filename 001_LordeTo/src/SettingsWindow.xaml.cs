@@ -72,6 +72,7 @@ namespace LordeTo
             }
 
             LoadDnsProxySetting();
+            MinimizeToTrayCheckBox.IsChecked = GlobalData.Instance.MinimizeToTray;
 
             // 延迟加载缩放信息，确保UI和UIScaleManager已完全初始化
             Dispatcher.BeginInvoke(new Action(() =>
@@ -374,6 +375,7 @@ namespace LordeTo
         /// </summary>
         private void MinimizeToTrayCheckBox_Checked(object sender, RoutedEventArgs e)
         {
+            GlobalData.Instance.MinimizeToTray = true;
         }
 
         /// <summary>
@@ -381,6 +383,7 @@ namespace LordeTo
         /// </summary>
         private void MinimizeToTrayCheckBox_Unchecked(object sender, RoutedEventArgs e)
         {
+            GlobalData.Instance.MinimizeToTray = false;
         }
 
         /// <summary>

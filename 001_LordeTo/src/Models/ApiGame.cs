@@ -9,5 +9,7 @@ namespace LordeTo.Models
         public string image { get; set; }
         public string title { get; set; }
         public string alias { get; set; }
+        public string d { get; set; }
+        public string cate { get; set; }
     }
 }
