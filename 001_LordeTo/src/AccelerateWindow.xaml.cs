@@ -421,21 +421,10 @@ namespace LordeTo
                     gamesData.servers[0].game_nodes = new JObject();
                 }
 
-                // 更新 game_nodes
-                var nodeInfo = new JObject
-                {
-                    ["server_name"] = currentServerName,
-                    ["node_name"] = node.jd_name
-                };
-
-                // 保留已有的游戏路径
-                if (gamesData.servers[0].game_nodes[GameTitle.Text] != null &&
-                    gamesData.servers[0].game_nodes[GameTitle.Text]["game_path"] != null)
-                {
-                    // Only game_path is carried over. Any other keys in the old entry for this
-                    // game are dropped when it is replaced.
-                    nodeInfo["game_path"] = (JToken)gamesData.servers[0].game_nodes[GameTitle.Text]["game_path"];
-                }
+                // 更新 game_nodes；该游戏已有的其他设置（游戏路径、启动选项）保留
+                JObject nodeInfo = gamesData.servers[0].game_nodes[GameTitle.Text] as JObject ?? new JObject();
+                nodeInfo["server_name"] = currentServerName;
+                nodeInfo["node_name"] = node.jd_name;
 
                 gamesData.servers[0].game_nodes[GameTitle.Text] = nodeInfo;
 

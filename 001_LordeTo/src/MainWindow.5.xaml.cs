@@ -132,6 +132,8 @@ namespace LordeTo
                             gameList.servers = jsonObject.servers.ToObject<List<dynamic>>();
                         }
 
+                        gameList.settings = jsonObject.settings;
+
                         // 处理游戏数据结构 - 安全复制
                         if (jsonObject.games != null)
                         {

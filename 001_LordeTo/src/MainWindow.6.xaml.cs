@@ -440,8 +440,8 @@ namespace LordeTo
             {
                 // 读取原始JSON文件内容
                 string jsonContent = ConfigManager.ReadGamesJson();
-                // The file is re-read so the existing servers node can be carried over unchanged.
-                // Only games is replaced with the in-memory list.
+                // The file is re-read so the existing servers and settings nodes can be carried over
+                // unchanged. Only games is replaced with the in-memory list.
                 dynamic root = JsonConvert.DeserializeObject<dynamic>(jsonContent);
                 
                 // 保留原有servers节点，只更新games
@@ -452,6 +452,7 @@ namespace LordeTo
                     gameList.servers = root.servers.ToObject<List<object>>();
                 }
                 
+                gameList.settings = root.settings;
                 gameList.games = _games;
                 
                 // 序列化为JSON

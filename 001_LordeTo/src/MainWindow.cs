@@ -516,6 +516,8 @@ namespace LordeTo
                         gameList.servers = jsonObject.servers.ToObject<List<object>>();
                     }
 
+                    gameList.settings = jsonObject.settings;
+
                     if (jsonObject.games != null)
                     {
                         gameList.games = jsonObject.games.ToObject<List<Game>>();
@@ -554,6 +556,7 @@ namespace LordeTo
                     ConfigManager.WriteGamesJson(updatedJson);
 
                     LoadGames();
+                    UpdatePageButtons();
                     MainTabControl.SelectedIndex = 0;
                     // The list is reloaded first, then the view goes to page 1 where the added or
                     // moved game now sits. SwitchToPage does nothing if page 1 is already current.

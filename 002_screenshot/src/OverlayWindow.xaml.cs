@@ -112,6 +112,7 @@ namespace screenshot
             }
 
             Cursor = Cursors.Arrow;
+            StatusText.Text = "正在翻译…";
             StatusPanel.Visibility = Visibility.Visible;
             ToolBar.Visibility = Visibility.Visible;
             Rect screenRect = new Rect(rect.Left + Left, rect.Top + Top, rect.Width, rect.Height);
@@ -236,10 +237,14 @@ namespace screenshot
 
         private BitmapSource CropRegion(Rect region)
         {
-            int x = Math.Max(0, (int)Math.Round(region.Left - SystemParameters.VirtualScreenLeft));
-            int y = Math.Max(0, (int)Math.Round(region.Top - SystemParameters.VirtualScreenTop));
-            int width = Math.Max(1, (int)Math.Round(region.Width));
-            int height = Math.Max(1, (int)Math.Round(region.Height));
+            // The region is in device-independent units; the capture is in pixels, which differ
+            // when Windows display scaling is not 100%.
+            double scaleX = background.PixelWidth / SystemParameters.VirtualScreenWidth;
+            double scaleY = background.PixelHeight / SystemParameters.VirtualScreenHeight;
+            int x = Math.Max(0, (int)Math.Round((region.Left - SystemParameters.VirtualScreenLeft) * scaleX));
+            int y = Math.Max(0, (int)Math.Round((region.Top - SystemParameters.VirtualScreenTop) * scaleY));
+            int width = Math.Max(1, (int)Math.Round(region.Width * scaleX));
+            int height = Math.Max(1, (int)Math.Round(region.Height * scaleY));
             width = Math.Min(width, background.PixelWidth - x);
             height = Math.Min(height, background.PixelHeight - y);
 

@@ -21,5 +21,11 @@ namespace LordeTo.Models
         /// Server entries are left untyped.
         /// </summary>
         public List<object> servers { get; set; }
+
+        /// <summary>
+        /// The settings section (dnsProxy), carried over untyped when the file is rewritten.
+        /// </summary>
+        [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
+        public object settings { get; set; }
     }
 }
