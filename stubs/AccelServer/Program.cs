@@ -5,7 +5,8 @@
 // It answers from data.json beside it, in the client's own frame format (TcpPacket.cs is compiled
 // in). Billing is always unpaid: no days and no timed balance, an order gets a payment URL that is
 // never paid, passcodes and CDKs are never found. Every address it hands out is on the loopback
-// range. The translate server sends the posted picture back unchanged.
+// range. The translate server sends the posted picture back unchanged. When an account logs in
+// on a second connection, the older one is sent 9999 (logged in elsewhere).
 //
 //   AccelServer.exe [--tcp 8848] [--http 80] [--translate 5999] [--data data.json]
 using System;
@@ -27,6 +28,7 @@ namespace AccelServer
         private const int Flag = 8876;
         private static readonly object Lock = new object();
         private static readonly string BaseDir = AppDomain.CurrentDomain.BaseDirectory;
+        private static readonly Dictionary<string, NetworkStream> Logins = new Dictionary<string, NetworkStream>();  // phone -> live connection
         private static StandInData _data;
         private static int _httpPort;
 
@@ -93,10 +95,11 @@ namespace AccelServer
         // One connection: read whole frames (8-byte header, then the body), answer each at most once.
         private static void ServeClient(TcpClient client)
         {
+            NetworkStream stream = null;
             try
             {
                 using (client)
-                using (NetworkStream stream = client.GetStream())
+                using (stream = client.GetStream())
                 {
                     while (true)
                     {
@@ -113,16 +116,19 @@ namespace AccelServer
                         }
                         TcpPacket request = TcpPacket.Parse(frame, Flag);
 
-                        (int Id, string Text)? answer;
                         lock (Lock)
                         {
-                            answer = Handle(request.Protocol, request.PacketNo, request.AdditionalText ?? "");
-                        }
-                        Console.WriteLine($"{request.Protocol}/{request.PacketNo} -> {(answer == null ? "no answer" : answer.Value.Id.ToString())}");
-                        if (answer != null)
-                        {
-                            byte[] reply = TcpPacket.Build(answer.Value.Id, Flag, 0, 0, answer.Value.Text);
-                            stream.Write(reply, 0, reply.Length);
+                            (int Id, string Text)? answer = Handle(request.Protocol, request.PacketNo, request.AdditionalText ?? "");
+                            Console.WriteLine($"{request.Protocol}/{request.PacketNo} -> {(answer == null ? "no answer" : answer.Value.Id.ToString())}");
+                            if (answer?.Id == 2001)
+                            {
+                                BindLogin(request.AdditionalText.Split('@')[0], stream);
+                            }
+                            if (answer != null)
+                            {
+                                byte[] reply = TcpPacket.Build(answer.Value.Id, Flag, 0, 0, answer.Value.Text);
+                                stream.Write(reply, 0, reply.Length);
+                            }
                         }
                     }
                 }
@@ -131,6 +137,35 @@ namespace AccelServer
             {
                 Console.WriteLine("connection closed: " + e.Message);
             }
+            finally
+            {
+                lock (Lock)
+                {
+                    foreach (string phone in Logins.Where(l => l.Value == stream).Select(l => l.Key).ToList())
+                    {
+                        Logins.Remove(phone);
+                    }
+                }
+            }
+        }
+
+        // A login on another live connection sends 9999 to the one that held the phone before.
+        private static void BindLogin(string phone, NetworkStream stream)
+        {
+            if (Logins.TryGetValue(phone, out NetworkStream older) && older != stream)
+            {
+                byte[] kick = TcpPacket.Build(9999, Flag, 0, 0, "");
+                try
+                {
+                    older.Write(kick, 0, kick.Length);
+                    Console.WriteLine($"{phone} logged in elsewhere -> 9999");
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine("9999 not sent: " + e.Message);
+                }
+            }
+            Logins[phone] = stream;
         }
 
         private static bool ReadFully(Stream stream, byte[] buffer, int offset, int count)
