@@ -26,14 +26,7 @@ namespace LordeTo
 
         public int Protocol { get; private set; }
         public int PacketNo { get; private set; }
-        public int PacketTotal { get; private set; }
-        public int Serial { get; private set; }
         public string AdditionalText { get; private set; }
-        public byte[] BinaryData { get; private set; }
-        public string RemainingTime { get; private set; }
-        public string RemainingTraffic { get; private set; }
-        public string ExpiryTime { get; private set; }
-        public string ForcedLogoutTime { get; private set; }
 
         /// <summary>
         /// 按 SendRequest 的参数组一帧
@@ -103,16 +96,16 @@ namespace LordeTo
                     var packet = new TcpPacket
                     {
                         Protocol = reader.ReadInt32(),
-                        PacketNo = reader.ReadInt32(),
-                        PacketTotal = reader.ReadInt32(),
-                        Serial = reader.ReadInt32(),
-                        AdditionalText = ReadText(reader),
-                        BinaryData = ReadField(reader),
-                        RemainingTime = ReadText(reader),
-                        RemainingTraffic = ReadText(reader),
-                        ExpiryTime = ReadText(reader),
-                        ForcedLogoutTime = ReadText(reader)
+                        PacketNo = reader.ReadInt32()
                     };
+                    reader.ReadInt32();  // 总包编号
+                    reader.ReadInt32();  // 流水号
+                    byte[] text = ReadField(reader);
+                    packet.AdditionalText = text == null ? null : Encoding.UTF8.GetString(text);
+                    for (int i = 0; i < 5; i++)
+                    {
+                        ReadField(reader);  // 二进制数据和4个文本字段，无人读取
+                    }
                     if (reader.BaseStream.Position != reader.BaseStream.Length)
                     {
                         throw new InvalidDataException("数据包长度错误");
@@ -147,12 +140,6 @@ namespace LordeTo
                 throw new InvalidDataException("数据包字段长度错误");
             }
             return reader.ReadBytes(length);
-        }
-
-        private static string ReadText(BinaryReader reader)
-        {
-            byte[] field = ReadField(reader);
-            return field == null ? null : Encoding.UTF8.GetString(field);
         }
     }
 }

@@ -81,10 +81,7 @@ static struct
     QueuedTask *head;
     QueuedTask *tail;
     HANDLE threads[WORKER_COUNT];
-    PoolProc onShutdown;
-    WorkerProc onWorkerStart;
-    WorkerProc onWorkerEnd;
-} g_pool = { SRWLOCK_INIT, CONDITION_VARIABLE_INIT, FALSE, FALSE, NULL, NULL, { NULL }, NULL, NULL, NULL };
+} g_pool = { SRWLOCK_INIT, CONDITION_VARIABLE_INIT, FALSE, FALSE, NULL, NULL, { NULL } };
 
 static struct
 {
@@ -346,10 +343,6 @@ static void FreeTask(QueuedTask *item)
 static DWORD WINAPI WorkerThread(LPVOID param)
 {
     (void)param;
-    if (g_pool.onWorkerStart != NULL)
-    {
-        g_pool.onWorkerStart((int)GetCurrentThreadId());
-    }
     for (;;)
     {
         QueuedTask *item;
@@ -375,17 +368,18 @@ static DWORD WINAPI WorkerThread(LPVOID param)
         item->task.fn(&item->task);
         FreeTask(item);
     }
-    if (g_pool.onWorkerEnd != NULL)
-    {
-        g_pool.onWorkerEnd((int)GetCurrentThreadId());
-    }
     return 0;
 }
 
+/* The four callbacks are accepted and not called: LordeTo passes null for all of them. */
 EXPORT BOOL __stdcall StartThreadPool(PoolProc onStartup, PoolProc onShutdown, WorkerProc onWorkerThreadStart, WorkerProc onWorkerThreadEnd)
 {
     int i;
 
+    (void)onStartup;
+    (void)onShutdown;
+    (void)onWorkerThreadStart;
+    (void)onWorkerThreadEnd;
     AcquireSRWLockExclusive(&g_pool.lock);
     if (g_pool.running)
     {
@@ -394,15 +388,8 @@ EXPORT BOOL __stdcall StartThreadPool(PoolProc onStartup, PoolProc onShutdown, W
     }
     g_pool.running = TRUE;
     g_pool.stopping = FALSE;
-    g_pool.onShutdown = onShutdown;
-    g_pool.onWorkerStart = onWorkerThreadStart;
-    g_pool.onWorkerEnd = onWorkerThreadEnd;
     ReleaseSRWLockExclusive(&g_pool.lock);
 
-    if (onStartup != NULL)
-    {
-        onStartup();
-    }
     for (i = 0; i < WORKER_COUNT; i++)
     {
         g_pool.threads[i] = CreateThread(NULL, 0, WorkerThread, NULL, 0, NULL);
@@ -518,11 +505,6 @@ EXPORT BOOL __stdcall CloseThreadPool(int maxWaitMs)
     g_pool.tail = NULL;
     g_pool.running = FALSE;
     ReleaseSRWLockExclusive(&g_pool.lock);
-
-    if (g_pool.onShutdown != NULL)
-    {
-        g_pool.onShutdown();
-    }
     return ended;
 }
 

@@ -30,7 +30,7 @@ namespace LordeTo.Tests
         }
 
         [Fact]
-        public void RequestParsesBackFromNativeMemoryWithAllParts()
+        public void RequestWithBinaryDataParsesBackFromNativeMemory()
         {
             byte[] phone = Encoding.ASCII.GetBytes("13800000000");
             byte[] frame = BuildLikeSendRequest("香港节点@某游戏(亚服)", phone);
@@ -41,17 +41,11 @@ namespace LordeTo.Tests
             Assert.Equal(frame.Length - TcpPacket.HeaderLength, BitConverter.ToInt32(frame, 4));
             Assert.Equal(3001, packet.Protocol);
             Assert.Equal(5, packet.PacketNo);
-            Assert.Equal(0, packet.PacketTotal);
-            Assert.Equal(-1, packet.Serial);
             Assert.Equal("香港节点@某游戏(亚服)", packet.AdditionalText);
-            Assert.Equal(phone, packet.BinaryData);
-            Assert.Null(packet.RemainingTime);
-            Assert.Null(packet.ForcedLogoutTime);
 
             byte[] emptyFrame = BuildLikeSendRequest("", null);
             TcpPacket empty = ParseFromNativeMemory(emptyFrame, emptyFrame.Length, 8876);
             Assert.Equal("", empty.AdditionalText);
-            Assert.Null(empty.BinaryData);
         }
 
         [Fact]
