@@ -135,13 +135,18 @@ namespace LordeTo
         /// </summary>
         private void PingTimer_Tick(object sender, EventArgs e)
         {
-            try
+            // The lookup and ping block for a second or more, so they run off the UI thread;
+            // ExecutePing posts its results back through the dispatcher.
+            System.Threading.Tasks.Task.Run(() =>
             {
-                ExecutePing();
-            }
-            catch (Exception)
-            {
-            }
+                try
+                {
+                    ExecutePing();
+                }
+                catch (Exception)
+                {
+                }
+            });
         }
 
         /// <summary>

@@ -19,7 +19,7 @@ namespace LordeTo
         private readonly int _stride;  // 行跨度
         private readonly Int32Rect _rect;  // 更新区域
         private readonly TranslateTransform _translateTransform;  // 位移变换
-        private readonly DoubleAnimation _moveAnimation;  // 位移动画
+        private DoubleAnimation _moveAnimation;  // 位移动画，首帧时按当时的起止位置和速度创建
         private double _currentOpacity = 1.0;  // 当前不透明度
         
         // 起止位置
@@ -52,15 +52,6 @@ namespace LordeTo
             _targetImage.RenderTransform = _translateTransform;
             _targetImage.RenderTransformOrigin = new Point(0, 0);
             
-            _moveAnimation = new DoubleAnimation
-            {
-                From = StartX,
-                To = EndX,
-                Duration = TimeSpan.FromSeconds((EndX - StartX) / Speed),
-                RepeatBehavior = RepeatBehavior.Forever
-            };
-            
-            _translateTransform.BeginAnimation(TranslateTransform.XProperty, _moveAnimation);
             // Every rendered frame rewrites the whole 4x4 bitmap, so this handler must be removed
             // in Dispose or the instance stays alive through the static event.
             CompositionTarget.Rendering += CompositionTarget_Rendering;
@@ -93,6 +84,21 @@ namespace LordeTo
             // Wall-clock seconds modulo 3 give a repeating 3-second cycle; Ticks are 100 ns units,
             // so dividing by 1e7 yields seconds.
             double progress = (DateTime.Now.Ticks / 1e7) % 3;// 总时间3秒
+            
+            // The movement starts on the first frame rather than in the constructor, so StartX,
+            // EndX and Speed set after construction (an object initializer) take effect.
+            if (_moveAnimation == null)
+            {
+                _moveAnimation = new DoubleAnimation
+                {
+                    From = StartX,
+                    To = EndX,
+                    Duration = TimeSpan.FromSeconds((EndX - StartX) / Speed),
+                    RepeatBehavior = RepeatBehavior.Forever
+                };
+                
+                _translateTransform.BeginAnimation(TranslateTransform.XProperty, _moveAnimation);
+            }
             
             // The dot is at MinOpacity only for about 0.9 s of each 3 s cycle (1.05 to 1.95), and
             // at MaxOpacity the rest of the time.

@@ -559,9 +559,10 @@ namespace LordeTo
                     OpenAccelerateWindow(game);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                
+                CustomMessageBox.Show($"读取游戏配置失败：\n{ex.Message}",
+                    "错误", CustomMessageBoxButton.OK, CustomMessageBoxIcon.Error);
             }
         }
 
@@ -707,7 +708,7 @@ namespace LordeTo
                         SetAnimationState(true);
 
                         // 执行ping测试
-                        AccelerateTimer.Instance.ExecutePing();
+                        System.Threading.Tasks.Task.Run(() => AccelerateTimer.Instance.ExecutePing());
 
                         // 启动独立的加速计时器
                         System.Windows.Threading.DispatcherTimer accelerationTimer = new System.Windows.Threading.DispatcherTimer(System.Windows.Threading.DispatcherPriority.Normal);

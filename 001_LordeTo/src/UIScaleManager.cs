@@ -44,6 +44,9 @@ namespace LordeTo
         // 已注册的窗口列表
         private readonly HashSet<Window> _registeredWindows = new HashSet<Window>();
 
+        // 已注册窗口在首次缩放前的原始尺寸
+        private readonly Dictionary<Window, Size> _baseSizes = new Dictionary<Window, Size>();
+
         public UIScaleManager()
         {
             // 初始化配置路径
@@ -72,6 +75,7 @@ namespace LordeTo
             if (window != null && !_registeredWindows.Contains(window))
             {
                 _registeredWindows.Add(window);
+                _baseSizes[window] = new Size(window.Width, window.Height);
 
                 // 监听窗口关闭事件
                 window.Closed += (s, e) => UnregisterWindow(window);
@@ -89,6 +93,7 @@ namespace LordeTo
             if (window != null)
             {
                 _registeredWindows.Remove(window);
+                _baseSizes.Remove(window);
             }
         }
 
@@ -167,11 +172,11 @@ namespace LordeTo
                 var content = window.Content as FrameworkElement;
                 if (content != null)
                 {
-                    // 如果内容本身就是Border，直接返回
-                    if (content is System.Windows.Controls.Border)
+                    // 如果内容本身就是Border或Grid，直接返回
+                    if (content is System.Windows.Controls.Border || content is System.Windows.Controls.Grid)
                     {
-                        // A root that is the window content itself is used only when it is a
-                        // Border; otherwise a depth-first search finds the first Border or Grid.
+                        // A root that is the window content itself is used when it is a Border or
+                        // Grid; otherwise a depth-first search finds the first Border or Grid.
                         return content;
                     }
 
@@ -319,9 +324,10 @@ namespace LordeTo
                 case "CustomMessageBox":
                     return 400;  // 自定义消息框
                 default:
-                    // Unknown window types use their current Width, so reapplying the scale
-                    // multiplies it again, for example 800, then 960, then 1152 at 1.2.
-                    return window.Width > 0 ? window.Width : 800; // 如果没有设置Width则使用默认800
+                    // Unknown window types use the Width they had when registered, so reapplying
+                    // the scale does not multiply an already scaled width again.
+                    double width = _baseSizes.TryGetValue(window, out Size baseSize) ? baseSize.Width : window.Width;
+                    return width > 0 ? width : 800; // 如果没有设置Width则使用默认800
             }
         }
 
@@ -352,7 +358,8 @@ namespace LordeTo
                 case "CustomMessageBox":
                     return 250;  // 自定义消息框
                 default:
-                    return window.Height > 0 ? window.Height : 600; // 如果没有设置Height则使用默认600
+                    double height = _baseSizes.TryGetValue(window, out Size baseSize) ? baseSize.Height : window.Height;
+                    return height > 0 ? height : 600; // 如果没有设置Height则使用默认600
             }
         }
 

@@ -13,9 +13,9 @@ namespace LordeTo.Converters
 
         /// <summary>
         /// Keys are flag file names and values are substrings searched for in the node name.
-        /// Matching uses Contains, and the first match in the dictionary's enumeration order wins.
-        /// A short keyword such as "新" therefore also matches names containing "新西兰", which puts
-        /// entry order in control of the result.
+        /// Matching uses Contains, and the entry with the longest matching keyword wins. A short
+        /// keyword such as "新" also matches names containing "新西兰", so the longer name decides;
+        /// between equally long matches the dictionary's enumeration order wins.
         /// </summary>
         private readonly Dictionary<string, string[]> _regionKeywords = new Dictionary<string, string[]>
         {
@@ -92,7 +92,7 @@ namespace LordeTo.Converters
                 string defaultFlagPath = basePath + "no.png";
 
 
-                foreach (var region in _regionKeywords)
+                foreach (var region in _regionKeywords.OrderByDescending(r => r.Value.Where(serverName.Contains).Select(k => k.Length).DefaultIfEmpty(0).Max()))
                 {
                     if (region.Value.Any(keyword => serverName.Contains(keyword)))
                     {
