@@ -503,8 +503,10 @@ namespace LordeTo
                     }), System.Windows.Threading.DispatcherPriority.Background);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                CustomMessageBox.Show($"保存节点选择失败：\n{ex.Message}",
+                    "错误", CustomMessageBoxButton.OK, CustomMessageBoxIcon.Error);
             }
         }
 

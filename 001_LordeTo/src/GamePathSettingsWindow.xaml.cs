@@ -75,7 +75,7 @@ namespace LordeTo
         }
 
         // 保存游戏路径及启动配置
-        private void SaveGameSettings()
+        private bool SaveGameSettings()
         {
             try
             {
@@ -107,12 +107,13 @@ namespace LordeTo
                 // The whole config object is written back, keeping other games' nodes read at the
                 // start.
                 ConfigManager.WriteGamesJsonObject(config);
+                return true;
             }
             catch (Exception ex)
             {
-                // On failure the error is shown but OkButton_Click still sets DialogResult to
-                // true.
+                // On failure the error is shown and the window stays open.
                 MessageBox.Show($"保存游戏路径配置失败：{ex.Message}", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
+                return false;
             }
         }
 
@@ -216,8 +217,10 @@ namespace LordeTo
         // 确认按钮
         private void OkButton_Click(object sender, RoutedEventArgs e)
         {
-            SaveGameSettings();
-            DialogResult = true;
+            if (SaveGameSettings())
+            {
+                DialogResult = true;
+            }
         }
 
         // 取消按钮

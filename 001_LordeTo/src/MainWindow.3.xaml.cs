@@ -224,8 +224,8 @@ namespace LordeTo
                 
                 try
                 {
-                    var gamesJson = ConfigManager.ReadGamesJson();
-                    dynamic gamesConfig = JsonConvert.DeserializeObject(gamesJson);
+                    // A missing or malformed file reads as the default config, with no saved selection.
+                    dynamic gamesConfig = ConfigManager.ReadGamesJsonObject();
                     // FindName returns null if no element of that name is registered, in which
                     // case the whole block below is skipped.
                     var serverInfoText = this.FindName("ServerInfoText") as TextBlock;

@@ -81,8 +81,10 @@ namespace LordeTo
                             OpenAccelerateWindow(new LordeTo.Models.Game { name = SuccessPageTitle.Text, imageUrl = string.Empty });
                         }
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
+                        // An unreadable games file is treated like an unlisted game.
+                        OpenAccelerateWindow(new LordeTo.Models.Game { name = SuccessPageTitle.Text, imageUrl = string.Empty });
                     }
                     // Acceleration does not start here. The user has to press the button again
                     // after choosing.

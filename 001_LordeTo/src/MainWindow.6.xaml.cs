@@ -287,8 +287,6 @@ namespace LordeTo
                                 new GradientStop(System.Windows.Media.Color.FromArgb(34, 255, 255, 255), 1.0)
                             }
                         };
-                        // SemiBold is set only here. UpdateIndicators never changes FontWeight, so
-                        // the button that was first active keeps the heavier weight afterwards.
                         button.FontWeight = FontWeights.SemiBold;
                     }
 
@@ -327,12 +325,14 @@ namespace LordeTo
                                     new GradientStop(System.Windows.Media.Color.FromArgb(34, 255, 255, 255), 1.0)
                                 }
                             };
+                            button.FontWeight = FontWeights.SemiBold;
                         }
                         else
                         {
                             // 未激活状态：灰色文字，透明背景
                             button.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(204, 204, 204)); // #CCCCCC
                             button.Background = new SolidColorBrush(Colors.Transparent);
+                            button.FontWeight = FontWeights.Normal;
                         }
                     }
                 }

@@ -18,15 +18,16 @@ namespace LordeTo
             // is rebound.
             ExclusiveListView.ItemsSource = GlobalData.Instance.ExclusiveNodes;
 
-            // This handler is never removed, so GlobalData keeps the window reachable after it
-            // closes.
-            GlobalData.Instance.PropertyChanged += (s, e) =>
+            // The handler is removed when the window closes, so GlobalData does not keep it alive.
+            System.ComponentModel.PropertyChangedEventHandler exclusiveNodesChanged = (s, e) =>
             {
                 if (e.PropertyName == nameof(GlobalData.ExclusiveNodes))
                 {
                     ExclusiveListView.ItemsSource = GlobalData.Instance.ExclusiveNodes;
                 }
             };
+            GlobalData.Instance.PropertyChanged += exclusiveNodesChanged;
+            Closed += (s, e) => GlobalData.Instance.PropertyChanged -= exclusiveNodesChanged;
 
             this.Loaded += (s, e) =>
             {
