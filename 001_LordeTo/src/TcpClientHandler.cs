@@ -165,6 +165,15 @@ namespace LordeTo
                         }
 
                         mainWindow.StopProgressTimer();
+                        mainWindow.SetAnimationState(false);
+                    }
+
+                    // A start that fails after the progress bar has finished already has its
+                    // elapsed-time timer running; it must stop too, or it keeps counting.
+                    if (GlobalData.Instance.AccelerationTimer != null)
+                    {
+                        GlobalData.Instance.AccelerationTimer.Stop();
+                        GlobalData.Instance.AccelerationTimer = null;
                     }
 
                     AccelerateTimer.Instance.Stop();

@@ -13,9 +13,10 @@ namespace LordeTo.Converters
 
         /// <summary>
         /// Keys are flag file names and values are substrings searched for in the node name.
-        /// Matching uses Contains, and the entry with the longest matching keyword wins. A short
-        /// keyword such as "新" also matches names containing "新西兰", so the longer name decides;
-        /// between equally long matches the dictionary's enumeration order wins.
+        /// Matching uses Contains, and the keyword found earliest in the name wins; of two found at
+        /// the same place the longer wins. A short keyword such as "新" also matches names
+        /// containing "新西兰", and "国服" matches "美国服", so neither position nor length alone
+        /// decides.
         /// </summary>
         private readonly Dictionary<string, string[]> _regionKeywords = new Dictionary<string, string[]>
         {
@@ -92,7 +93,9 @@ namespace LordeTo.Converters
                 string defaultFlagPath = basePath + "no.png";
 
 
-                foreach (var region in _regionKeywords.OrderByDescending(r => r.Value.Where(serverName.Contains).Select(k => k.Length).DefaultIfEmpty(0).Max()))
+                // Rank = position * 100 - length, so an earlier match ranks first and a longer one
+                // breaks a tie.
+                foreach (var region in _regionKeywords.OrderBy(r => r.Value.Where(serverName.Contains).Select(k => serverName.IndexOf(k, StringComparison.Ordinal) * 100 - k.Length).DefaultIfEmpty(int.MaxValue).Min()))
                 {
                     if (region.Value.Any(keyword => serverName.Contains(keyword)))
                     {
