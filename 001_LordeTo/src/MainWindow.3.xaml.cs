@@ -224,7 +224,8 @@ namespace LordeTo
                 
                 try
                 {
-                    // A missing or malformed file reads as the default config, with no saved selection.
+                    // A missing or malformed file reads as the default config, with no saved
+                    // selection.
                     dynamic gamesConfig = ConfigManager.ReadGamesJsonObject();
                     // FindName returns null if no element of that name is registered, in which
                     // case the whole block below is skipped.
