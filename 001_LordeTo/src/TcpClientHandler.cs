@@ -21,7 +21,7 @@ namespace LordeTo
         private bool _isConnected;
         private static TcpClientHandler _currentInstance;
 
-        // 添加静态密码错误事件
+        // 静态密码错误事件
         public static event Action<string> OnPasswordError;
 
         // 连接状态消息事件
@@ -35,7 +35,7 @@ namespace LordeTo
 
         public bool IsConnected => _isConnected;
 
-        // 添加价格配置类
+        // 价格配置类
         public class RechargePriceConfig
         {
             public int ClientId { get; set; }
@@ -89,7 +89,7 @@ namespace LordeTo
             public string game_qu { get; set; }
         }
 
-        // 添加静态当前价格配置
+        // 静态当前价格配置
         private static RechargePriceConfig CurrentPriceConfig { get; set; }
 
         // 获取当前价格配置的方法
@@ -98,13 +98,13 @@ namespace LordeTo
             return CurrentPriceConfig;
         }
 
-        // 添加静态价格更新事件
+        // 静态价格更新事件
         public static event EventHandler<RechargePriceConfig> OnPriceConfigUpdated;
 
-        // 添加静态二维码 URL 接收事件
+        // 静态二维码 URL 接收事件
         public static event EventHandler<string> QRCodeUrlReceived;
 
-        // 添加静态独享游戏数据接收事件
+        // 静态独享游戏数据接收事件
         public static event EventHandler<List<ExclusiveGameData>> OnExclusiveGameDataReceived;
 
         public TcpClientHandler(Dispatcher dispatcher)
