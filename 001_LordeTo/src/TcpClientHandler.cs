@@ -1035,7 +1035,7 @@ namespace LordeTo
                 {
                     var jsonObject = JsonConvert.DeserializeObject<dynamic>(packet.AdditionalText);
                     string gameBj = jsonObject?.game_bj?.ToString() ?? "";
-                    GlobalData.Instance.GamePath = (string)(jsonObject?.game_path?.ToString() ?? "");
+                    GlobalData.Instance.GamePath = jsonObject?.game_path?.ToString() ?? "";
                     
                     // 切换到UI线程更新界面
                     System.Windows.Application.Current.Dispatcher.Invoke(() =>
@@ -1156,14 +1156,14 @@ namespace LordeTo
                     // 切换到UI线程更新界面
                     System.Windows.Application.Current.Dispatcher.Invoke(async () =>
                     {
-                        GlobalData.Instance.GameLuyou = (string)(jsonObject?.game_luyou?.ToString() ?? "");
-                        GlobalData.Instance.GameExe = (string)(jsonObject?.game_exe?.ToString() ?? "");
-                        GlobalData.Instance.GameExe2 = (string)(jsonObject?.game_exe2?.ToString() ?? "");
-                        GlobalData.Instance.GameUrl = (string)(jsonObject?.game_url?.ToString() ?? "");
-                        GlobalData.Instance.GamePath = (string)(jsonObject?.game_path?.ToString() ?? "");
-                        GlobalData.Instance.GameDns = (string)(jsonObject?.game_dns?.ToString() ?? "");
-                        GlobalData.Instance.HtmlProcess = (string)(jsonObject?.html_process?.ToString() ?? "");
-                        GlobalData.Instance.HtmlDomain = (string)(jsonObject?.html_domain?.ToString() ?? "");
+                        GlobalData.Instance.GameLuyou = jsonObject?.game_luyou?.ToString() ?? "";
+                        GlobalData.Instance.GameExe = jsonObject?.game_exe?.ToString() ?? "";
+                        GlobalData.Instance.GameExe2 = jsonObject?.game_exe2?.ToString() ?? "";
+                        GlobalData.Instance.GameUrl = jsonObject?.game_url?.ToString() ?? "";
+                        GlobalData.Instance.GamePath = jsonObject?.game_path?.ToString() ?? "";
+                        GlobalData.Instance.GameDns = jsonObject?.game_dns?.ToString() ?? "";
+                        GlobalData.Instance.HtmlProcess = jsonObject?.html_process?.ToString() ?? "";
+                        GlobalData.Instance.HtmlDomain = jsonObject?.html_domain?.ToString() ?? "";
                         // game_moshi可能是整数或字符串，先转换为字符串再赋值
                         string gameMoshi = jsonObject?.game_moshi?.ToString() ?? "";
                         
@@ -1176,9 +1176,9 @@ namespace LordeTo
                             GlobalData.Instance.GameMoshi = GlobalData.Instance.GameMo.ToString();
                         }
                         
-                        GlobalData.Instance.GamePac = (string)(jsonObject?.game_pac?.ToString() ?? "0");
-                        GlobalData.Instance.GameTcp = (string)(jsonObject?.game_tcp?.ToString() ?? "0");
-                        GlobalData.Instance.GameUpun = (string)(jsonObject?.game_upun?.ToString() ?? "");
+                        GlobalData.Instance.GamePac = jsonObject?.game_pac?.ToString() ?? "0";
+                        GlobalData.Instance.GameTcp = jsonObject?.game_tcp?.ToString() ?? "0";
+                        GlobalData.Instance.GameUpun = jsonObject?.game_upun?.ToString() ?? "";
                         
                         // 获取游戏状态提示并显示在TipsText控件上
                         var mainWindow = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<MainWindow>(System.Windows.Application.Current.Windows));
@@ -1375,13 +1375,13 @@ namespace LordeTo
                 
                 if (jsonObject?.jd_url != null)
                 {
-                    string jdUrl = (string)jsonObject.jd_url.ToString();
-                    string jd_ip = (string)jsonObject.jd_ip.ToString();
+                    string jdUrl = jsonObject.jd_url.ToString();
+                    string jdIp = jsonObject.jd_ip.ToString();
                     
                     Application.Current.Dispatcher.Invoke(() =>
                     {
                         GlobalData.Instance.JdUrl = jdUrl;
-                        GlobalData.Instance.JdIp = jd_ip;
+                        GlobalData.Instance.JdIp = jdIp;
                         
                         // 启动加速计时器
                         AccelerateTimer.Instance.Start();
