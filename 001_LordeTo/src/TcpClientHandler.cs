@@ -1069,11 +1069,11 @@ namespace LordeTo
             }
         }
 
-        private static List<GameLinkItem> ParseGameLinks(object gameMsValue)
+        private static List<GameLinkItem> ParseGameLinks(object linksValue)
         {
             var result = new List<GameLinkItem>();
             
-            if (gameMsValue == null)
+            if (linksValue == null)
             {
                 return GetDefaultGameLinks();
             }
@@ -1081,10 +1081,10 @@ namespace LordeTo
             try
             {
                 // 转换为 JToken（如果还不是）
-                Newtonsoft.Json.Linq.JToken token = gameMsValue as Newtonsoft.Json.Linq.JToken;
+                Newtonsoft.Json.Linq.JToken token = linksValue as Newtonsoft.Json.Linq.JToken;
                 if (token == null)
                 {
-                    token = JToken.Parse(gameMsValue.ToString());
+                    token = JToken.Parse(linksValue.ToString());
                 }
 
                 // 如果是字符串，尝试解析为 JSON
@@ -1325,7 +1325,7 @@ namespace LordeTo
                                                         {
                                                             if (GlobalData.Instance.GamePac != "1")
                                                             {
-                                                                int result = AccelerateCore.HtmlProxy(GlobalData.Instance.JdUrl, GlobalData.Instance.StartupTimestamp, GlobalData.Instance.GamePacTxt, limit1, limit2);
+                                                                AccelerateCore.HtmlProxy(GlobalData.Instance.JdUrl, GlobalData.Instance.StartupTimestamp, GlobalData.Instance.GamePacTxt, limit1, limit2);
                                                             }
                                                             
                                                             NetworkAdapter.ProcessRoutes(GlobalData.Instance.GameLuyou);
@@ -1625,8 +1625,7 @@ namespace LordeTo
                     {
                         if (obj["-3"] != null)
                         {
-                            string param13 = obj["-3"].ToString();
-                            return param13;
+                            return obj["-3"].ToString();
                         }
                     }
                 }
