@@ -37,7 +37,7 @@ namespace LordeTo
 {
     public partial class MainWindow : Window, INotifyPropertyChanged
     {
-        // 添加自定义渲染器类
+        // 自定义渲染器类
         private class CustomToolStripRenderer : WinForms.ToolStripProfessionalRenderer
         {
             public CustomToolStripRenderer() : base(new CustomColorTable())
@@ -89,7 +89,7 @@ namespace LordeTo
             }
         }
 
-        // 添加自定义颜色表
+        // 自定义颜色表
         private class CustomColorTable : WinForms.ProfessionalColorTable
         {
             /// <summary>

@@ -338,7 +338,7 @@ namespace LordeTo
 
             card.Child = grid;
 
-            // 改进的悬停效果
+            // 悬停效果
             bool isMouseOver = false;
 
             card.MouseEnter += (s, e) => {

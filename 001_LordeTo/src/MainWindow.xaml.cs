@@ -123,7 +123,7 @@ namespace LordeTo
             _popupCloseTimer.Tick += PopupCloseTimer_Tick;
 
             InitializeMainWindow();
-            InitializePipeListener(); // 添加管道监听器初始化
+            InitializePipeListener();
             this.Loaded += MainWindow_Loaded;
             Closed += MainWindow_Closed;
         }
