@@ -111,8 +111,8 @@ namespace LordeTo
             }
 
             // Pages start at 1 and hold four cards: page 2 shows games 4 to 7.
-            int startIndex = (currentPage - 1) * 4;
-            var gamesToShow = _games.Skip(startIndex).Take(4).ToList();
+            int startIndex = (currentPage - 1) * GAMES_PER_PAGE;
+            var gamesToShow = _games.Skip(startIndex).Take(GAMES_PER_PAGE).ToList();
 
             foreach (var game in gamesToShow)
             {
@@ -122,7 +122,7 @@ namespace LordeTo
 
             // The add card appears only when the page has fewer than four games, including an
             // empty page.
-            if (gamesToShow.Count < 4)
+            if (gamesToShow.Count < GAMES_PER_PAGE)
             {
                 var addCard = CreateAddGameCard();
                 gameCardsPanel.Children.Add(addCard);

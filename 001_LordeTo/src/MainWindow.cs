@@ -143,8 +143,8 @@ namespace LordeTo
         {
             // 连接到TCP服务器
             int serverPort = SERVER_PORT;
-            bool async = false;
-            bool smartConfig = true;
+            bool async = ASYNC_CONNECT;
+            bool smartConfig = SMART_CONFIG;
             
             // 首先尝试主服务器
             bool result = DllApi.TcpClientStart(
@@ -247,7 +247,7 @@ namespace LordeTo
             // One card slot is always taken by the add-game card and each page holds 4 cards. For
             // example, 7 games make 8 cards, which is 2 pages, while 8 games make 9 cards, which
             // is 3 pages.
-            int totalPages = (int)Math.Ceiling(totalCards / (double)4);
+            int totalPages = (int)Math.Ceiling(totalCards / (double)GAMES_PER_PAGE);
 
             // 如果只有一页，禁用滚轮翻页
             if (totalPages <= 1)
@@ -297,7 +297,7 @@ namespace LordeTo
             // 计算总页数
             int gameCount = _games?.Count ?? 0;
             int totalCards = gameCount + 1;
-            int totalPages = (int)Math.Ceiling(totalCards / (double)4);
+            int totalPages = (int)Math.Ceiling(totalCards / (double)GAMES_PER_PAGE);
             // Because of the +1 card, totalCards is at least 1 and this guard never fires. It
             // stays consistent with UpdatePageButtons.
             if (totalPages == 0) totalPages = 1;
@@ -331,7 +331,7 @@ namespace LordeTo
             // 计算总页数
             int gameCount = _games?.Count ?? 0;
             int totalCards = gameCount + 1;
-            int totalPages = (int)Math.Ceiling(totalCards / (double)4);
+            int totalPages = (int)Math.Ceiling(totalCards / (double)GAMES_PER_PAGE);
             if (totalPages == 0) totalPages = 1;
 
             // 创建所有页码按钮
