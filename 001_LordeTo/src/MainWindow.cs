@@ -47,7 +47,7 @@ namespace LordeTo
             card.RenderTransform = new ScaleTransform(1, 1);
             card.RenderTransformOrigin = new Point(0.5, 0.5);
 
-            var stackPanel = new Grid();
+            var grid = new Grid();
 
             var innerStack = new StackPanel
             {
@@ -75,8 +75,8 @@ namespace LordeTo
             innerStack.Children.Add(plusText);
             innerStack.Children.Add(addText);
 
-            stackPanel.Children.Add(innerStack);
-            card.Child = stackPanel;
+            grid.Children.Add(innerStack);
+            card.Child = grid;
 
             // 添加点击事件
             card.MouseLeftButtonDown += (s, e) =>
