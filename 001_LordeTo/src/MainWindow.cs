@@ -99,8 +99,8 @@ namespace LordeTo
                     To = 1.05,
                     Duration = TimeSpan.FromMilliseconds(200)
                 };
-                (card.RenderTransform as ScaleTransform).BeginAnimation(ScaleTransform.ScaleXProperty, scaleAnimation);
-                (card.RenderTransform as ScaleTransform).BeginAnimation(ScaleTransform.ScaleYProperty, scaleAnimation);
+                card.RenderTransform.BeginAnimation(ScaleTransform.ScaleXProperty, scaleAnimation);
+                card.RenderTransform.BeginAnimation(ScaleTransform.ScaleYProperty, scaleAnimation);
 
                 card.Effect = new System.Windows.Media.Effects.DropShadowEffect
                 {
@@ -125,8 +125,8 @@ namespace LordeTo
                     To = 1,
                     Duration = TimeSpan.FromMilliseconds(200)
                 };
-                (card.RenderTransform as ScaleTransform).BeginAnimation(ScaleTransform.ScaleXProperty, scaleAnimation);
-                (card.RenderTransform as ScaleTransform).BeginAnimation(ScaleTransform.ScaleYProperty, scaleAnimation);
+                card.RenderTransform.BeginAnimation(ScaleTransform.ScaleXProperty, scaleAnimation);
+                card.RenderTransform.BeginAnimation(ScaleTransform.ScaleYProperty, scaleAnimation);
 
                 card.Effect = null;
                 card.Background = new SolidColorBrush(Color.FromArgb(80, 45, 50, 60));
@@ -237,7 +237,7 @@ namespace LordeTo
 
         private void StartThreadPool()
         {
-            bool result = DllApi.StartThreadPool(null, null, null, null);
+            DllApi.StartThreadPool(null, null, null, null);
         }
 
         private void ScrollViewer_PreviewMouseWheel(object sender, MouseWheelEventArgs e)
