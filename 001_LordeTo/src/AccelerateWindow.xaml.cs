@@ -662,7 +662,7 @@ namespace LordeTo
                 foreach (var node in nodes)
                 {
                     // 创建一个DockPanel作为行容器
-                    var grid = new DockPanel
+                    var rowPanel = new DockPanel
                     {
                         Height = 45,
                         LastChildFill = true // 重要: 设置LastChildFill为true
@@ -799,14 +799,14 @@ namespace LordeTo
                     }
 
                     // 添加到DockPanel (依次添加左侧元素)
-                    grid.Children.Add(delayLabel);
-                    grid.Children.Add(delayText);
-                    grid.Children.Add(stackPanel);
+                    rowPanel.Children.Add(delayLabel);
+                    rowPanel.Children.Add(delayText);
+                    rowPanel.Children.Add(stackPanel);
 
                     // Tag carries the GameNode that StartAccelerateButton_Click reads back.
                     var item = new ListViewItem
                     {
-                        Content = grid,
+                        Content = rowPanel,
                         Tag = node
                     };
 
@@ -862,7 +862,7 @@ namespace LordeTo
         private void ModeRadioButton_Checked(object sender, RoutedEventArgs e)
         {
             // Any sender other than Mode1RadioButton counts as mode 2.
-            int mode = (sender as RadioButton) == Mode1RadioButton ? 1 : 2;
+            int mode = sender == Mode1RadioButton ? 1 : 2;
             GlobalData.Instance.GameMo = mode;
 
             // 如果是新添加的游戏（游戏模式为0或为空）
