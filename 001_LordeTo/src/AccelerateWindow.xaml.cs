@@ -22,10 +22,10 @@ namespace LordeTo
     /// </summary>
     public partial class AccelerateWindow : Window
     {
-        // 添加一个静态属性来保存当前窗口实例
+        // 保存当前窗口实例的静态属性
         public static AccelerateWindow CurrentInstance { get; private set; }
 
-        // 添加最后选择的按钮引用
+        // 最后选择的按钮引用
         private Button lastSelectedButton = null;
 
         private string currentServerName = "";
@@ -34,9 +34,9 @@ namespace LordeTo
         /// ModeRadioButton_Checked write the chosen mode back to the games file.
         /// </summary>
         private string currentGameMoshi = "0";
-        private string gameImageUrl = ""; // 添加游戏图片URL变量
+        private string gameImageUrl = ""; // 游戏图片URL
 
-        // 添加公共属性访问当前区服名
+        // 当前区服名
         public string CurrentServerName => currentServerName;
 
         /// <summary>
@@ -665,7 +665,7 @@ namespace LordeTo
                     var rowPanel = new DockPanel
                     {
                         Height = 45,
-                        LastChildFill = true // 重要: 设置LastChildFill为true
+                        LastChildFill = true // 设置LastChildFill为true
                     };
 
                     // 先定义延时文本(使用Dock.Right使其停靠右侧)
@@ -858,7 +858,7 @@ namespace LordeTo
             return null;
         }
 
-        // 添加模式选择处理方法
+        // 模式选择处理方法
         private void ModeRadioButton_Checked(object sender, RoutedEventArgs e)
         {
             // Any sender other than Mode1RadioButton counts as mode 2.
