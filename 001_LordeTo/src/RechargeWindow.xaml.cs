@@ -380,12 +380,12 @@ namespace LordeTo
             Dispatcher.BeginInvoke(new Action(() =>
             {
                 // 查找游戏选择区域中已选中的游戏
-                var selectedGame = FindVisualChildren<RadioButton>(GameNameGrid)
+                var checkedGame = FindVisualChildren<RadioButton>(GameNameGrid)
                     .FirstOrDefault(rb => rb.GroupName == "GameSelection" && rb.IsChecked == true);
 
                 // An existing game choice is kept when returning to the tab. Only the first visit
                 // auto-selects the first game.
-                if (selectedGame == null)
+                if (checkedGame == null)
                 {
                     // 如果没有选中任何游戏,选中第一个
                     var firstGame = FindVisualChildren<RadioButton>(GameNameGrid)
@@ -975,10 +975,10 @@ namespace LordeTo
             var radioButton = sender as RadioButton;
             if (radioButton != null)
             {
-                var clientGame = radioButton.DataContext as GameNameItem;
-                if (clientGame != null)
+                var gameItem = radioButton.DataContext as GameNameItem;
+                if (gameItem != null)
                 {
-                    selectedGame = clientGame.GameName;
+                    selectedGame = gameItem.GameName;
                     // Changing the game clears the server, so an exclusive order cannot carry a
                     // server from another game.
                     selectedServer = "";  // 重置服务器选择
@@ -1151,10 +1151,10 @@ namespace LordeTo
 
         private void MyExclusiveButton_Click(object sender, RoutedEventArgs e)
         {
-            MyExclusiveWindow myexclusivewindow = new MyExclusiveWindow();
-            myexclusivewindow.Owner = this;
+            MyExclusiveWindow myExclusiveWindow = new MyExclusiveWindow();
+            myExclusiveWindow.Owner = this;
             // The dialog is modal over this window, so the order flow waits until it closes.
-            myexclusivewindow.ShowDialog();
+            myExclusiveWindow.ShowDialog();
         }
     }
 }
