@@ -220,7 +220,7 @@ namespace LordeTo
             PlayCloseAnimation();
         }
 
-        // 添加关闭动画方法
+        // 关闭动画
         private void PlayCloseAnimation()
         {
             var storyboard = (Storyboard)FindResource("WindowCloseAnimation");
@@ -230,14 +230,14 @@ namespace LordeTo
             storyboard.Begin(this);
         }
 
-        // 更新充值卡点击事件处理，使用新的点击方法
+        // 充值卡点击事件处理
         private void RechargeCard_Click(object sender, MouseButtonEventArgs e)
         {
-            // 不再使用这个方法处理充值，改为直接触发TriggerRecharge方法
+            // 充值由TriggerRecharge方法处理
             MessageBox.Show("充值功能开发中...", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
-        // 在适当的位置添加以下方法来处理RadioButton选中状态
+        // 处理RadioButton选中状态
         private void AddCardSelectionHandlers()
         {
             // 为每个RadioButton添加Checked事件
@@ -398,7 +398,7 @@ namespace LordeTo
             }), DispatcherPriority.Loaded);
         }
 
-        // 添加请求价格配置的方法
+        // 请求价格配置
         private void RequestPriceConfig()
         {
             // 发送充值配置请求
@@ -448,7 +448,7 @@ namespace LordeTo
         {
             if (config == null) return;
 
-            // 添加空值检查
+            // 空值检查
             if (config.MonthlyCard != null && MonthlyCards != null && MonthlyCards.Count >= 4)
             {
                 MonthlyCards[0].Price = config.MonthlyCard.Monthly;
@@ -552,7 +552,7 @@ namespace LordeTo
             }
         }
 
-        // 添加更新订单信息的方法
+        // 更新订单信息
         private void UpdateOrderInfo()
         {
             if (SelectedCard != null)
@@ -716,7 +716,7 @@ namespace LordeTo
             }
         }
 
-        // 重写充值处理逻辑
+        // 充值处理逻辑
         public void TriggerRecharge()
         {
 
@@ -864,7 +864,7 @@ namespace LordeTo
         // 显示二维码加载状态
         private void ShowQRCodeLoading()
         {
-            // 添加空引用检查
+            // 空引用检查
             if (QRCodeImage == null || LoadingText == null)
             {
                 return;
@@ -883,7 +883,7 @@ namespace LordeTo
                 // 在UI线程上更新界面
                 Dispatcher.Invoke(() =>
                 {
-                    // 添加空引用检查
+                    // 空引用检查
                     if (QRCodeImage == null || LoadingText == null)
                     {
                         return;
