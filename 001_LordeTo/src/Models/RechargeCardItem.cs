@@ -152,14 +152,14 @@ namespace LordeTo.Models
             }
             else if (Type == 2) // 点卡类型
             {
-                int days = 0;
+                int hours = 0;
                 // 从时长中解析小时数
                 string hoursStr = Duration?.Replace("小时", "").Trim() ?? "";
                 // Type 2: a Duration of "24小时" parses to 24, so a Price of 48 gives 2. A
                 // non-numeric or zero duration keeps Price and avoids dividing by zero.
-                if (int.TryParse(hoursStr, out days) && days > 0)
+                if (int.TryParse(hoursStr, out hours) && hours > 0)
                 {
-                    averagePrice = Price / days;
+                    averagePrice = Price / hours;
                 }
             }
             else if (Type == 3) // 加时卡类型
