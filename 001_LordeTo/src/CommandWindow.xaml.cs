@@ -59,14 +59,14 @@ namespace LordeTo
             if (e.Key == Key.Enter)
             {
                 // Handled stops Enter from also reaching other handlers, such as a default button.
-                ConfirmAndClose();
+                ConfirmAndSend();
                 e.Handled = true;
             }
         }
 
         private void ConfirmButton_Click(object sender, RoutedEventArgs e)
         {
-            ConfirmAndClose();
+            ConfirmAndSend();
         }
 
         // 取消并关闭窗口
@@ -83,7 +83,7 @@ namespace LordeTo
         }
 
         // 校验口令并携带数据发送请求
-        private void ConfirmAndClose()
+        private void ConfirmAndSend()
         {
             // Whitespace-only input counts as empty; the window stays open showing the hint.
             if (string.IsNullOrWhiteSpace(CommandText))
