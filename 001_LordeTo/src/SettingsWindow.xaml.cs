@@ -537,11 +537,11 @@ namespace LordeTo
 
                 // The phone number is sent as ASCII bytes, or null when the user has none, so a
                 // report can be submitted without logging in.
-                byte[] content = !string.IsNullOrEmpty(GlobalData.Instance.UserInfo?.PhoneNumber) ? Encoding.ASCII.GetBytes(GlobalData.Instance.UserInfo.PhoneNumber) : null;
+                byte[] phoneBytes = !string.IsNullOrEmpty(GlobalData.Instance.UserInfo?.PhoneNumber) ? Encoding.ASCII.GetBytes(GlobalData.Instance.UserInfo.PhoneNumber) : null;
                 // Layout is contact, then "@", then the labelled fields, so the contact text comes
                 // before the first "@".
                 var data = contactInfo + "@反馈类型：" + feedbackType + " 网络类型：" + networkType + " 问题描述：" + feedbackText;
-                DllApi.SendRequest(9001, 8876, 9,0, data, content, -1, null, null, null, null);
+                DllApi.SendRequest(9001, 8876, 9,0, data, phoneBytes, -1, null, null, null, null);
                 Toast.Show(ToastType.Success, "反馈提交成功，感谢您的反馈！");
             }
             catch (Exception ex)
@@ -768,11 +768,11 @@ namespace LordeTo
                 CDKTextBox.Text = string.Empty;
 
                 string deviceInfo = AccelerateCore.GetHardwareInfo();
-                byte[] content = !string.IsNullOrEmpty(GlobalData.Instance.UserInfo?.PhoneNumber) ? Encoding.ASCII.GetBytes(GlobalData.Instance.UserInfo.PhoneNumber) : null;
+                byte[] phoneBytes = !string.IsNullOrEmpty(GlobalData.Instance.UserInfo?.PhoneNumber) ? Encoding.ASCII.GetBytes(GlobalData.Instance.UserInfo.PhoneNumber) : null;
                 // Layout is code, then "@", then the hardware string, so the code comes before the
                 // first "@".
                 var data = currentCDKCode + "@" + deviceInfo;
-                DllApi.SendRequest(4001, 8876, 1,0, data, content, -1, null, null, null, null);
+                DllApi.SendRequest(4001, 8876, 1,0, data, phoneBytes, -1, null, null, null, null);
             }
             catch (Exception ex)
             {
