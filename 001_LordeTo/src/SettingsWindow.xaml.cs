@@ -669,8 +669,7 @@ namespace LordeTo
             {
                 try
                 {
-                    string scaleValue = radioButton.Tag.ToString()!;
-                    double scale = Convert.ToDouble(scaleValue);
+                    double scale = Convert.ToDouble(radioButton.Tag.ToString()!);
 
                     // 获取缩放级别名称用于提示
                     string scaleName;
@@ -710,8 +709,7 @@ namespace LordeTo
                 }
 
                 // 显示屏幕分辨率和DPI信息
-                string screenInfo = GetScreenInfo();
-                ScaleInfoText.Text = $"当前屏幕信息: {screenInfo}";
+                ScaleInfoText.Text = $"当前屏幕信息: {GetScreenInfo()}";
             }
             catch (Exception)
             {
