@@ -99,8 +99,7 @@ namespace LordeTo
         {
             // The result is chosen by the button's label text, so the labels here must match those
             // set in Show.
-            var content = Button1.Content.ToString();
-            switch (content)
+            switch (Button1.Content.ToString())
             {
                 case "确定":
                     Result = CustomMessageBoxResult.OK;
@@ -118,8 +117,7 @@ namespace LordeTo
 
         private void Button2_Click(object sender, RoutedEventArgs e)
         {
-            var content = Button2.Content.ToString();
-            switch (content)
+            switch (Button2.Content.ToString())
             {
                 case "取消":
                     Result = CustomMessageBoxResult.Cancel;
