@@ -503,10 +503,10 @@ namespace LordeTo
             {
                 if (File.Exists(_configPath))
                 {
-                    string encryptedText = File.ReadAllText(_configPath);
+                    string json = File.ReadAllText(_configPath);
                     // Unreadable or empty JSON falls back to the defaults: scale 1.0 and
                     // minimize-to-tray on.
-                    _config = JsonConvert.DeserializeObject<UIScaleConfig>(encryptedText) ?? new UIScaleConfig();
+                    _config = JsonConvert.DeserializeObject<UIScaleConfig>(json) ?? new UIScaleConfig();
                 }
                 else
                 {
