@@ -43,8 +43,7 @@ namespace LordeTo
         {
             try
             {
-                UserInfo userInfo = Newtonsoft.Json.JsonConvert.DeserializeObject<UserInfo>(json);
-                return userInfo;
+                return Newtonsoft.Json.JsonConvert.DeserializeObject<UserInfo>(json);
             }
             catch (Exception)
             {
