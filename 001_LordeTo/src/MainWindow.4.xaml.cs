@@ -290,7 +290,7 @@ namespace LordeTo
         }
 
 
-        // 在MainWindow中添加计时按键点击逻辑
+        // 计时按键点击逻辑
         private void StartTimerButton_Click(object sender, RoutedEventArgs e)
         {
             // 检查是否已登录
