@@ -512,15 +512,15 @@ namespace LordeTo
         private void OpenAccelerateWindow(Game game)
         {
             // The mask is made visible but is not collapsed here after the dialog closes.
-            var acceleratePage = new AccelerateWindow(game.name, game.imageUrl);
+            var accelerateWindow = new AccelerateWindow(game.name, game.imageUrl);
             // 设置当前主窗口为所有者
-            acceleratePage.Owner = this;
+            accelerateWindow.Owner = this;
 
             MaskLayer.Visibility = Visibility.Visible;
             
             // 设置为当前窗口的所有者
-            acceleratePage.WindowStartupLocation = WindowStartupLocation.CenterOwner;
-            acceleratePage.ShowDialog();
+            accelerateWindow.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+            accelerateWindow.ShowDialog();
         }
 
         private void ServerInfoText_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
