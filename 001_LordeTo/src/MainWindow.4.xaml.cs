@@ -600,7 +600,7 @@ namespace LordeTo
                     var settingsWindow = new GamePathSettingsWindow(gameName);
                     settingsWindow.Owner = this;
                     MaskLayer.Visibility = Visibility.Visible;
-                    var result = settingsWindow.ShowDialog();
+                    settingsWindow.ShowDialog();
                     MaskLayer.Visibility = Visibility.Collapsed;
 
                    
@@ -641,7 +641,7 @@ namespace LordeTo
             var settingsWindow = new GamePathSettingsWindow(gameName);
             settingsWindow.Owner = this;
             MaskLayer.Visibility = Visibility.Visible;
-            var result = settingsWindow.ShowDialog();
+            settingsWindow.ShowDialog();
             MaskLayer.Visibility = Visibility.Collapsed;
 
         }
