@@ -316,9 +316,9 @@ namespace LordeTo
             for (int i = 0; i < visibleLinks.Count; i++)
             {
                 bool isFirstInRow = i == 0 || i == firstRowCount;
-                var linkPair = visibleLinks[i];
+                var link = visibleLinks[i];
 
-                var linkElement = CreateGameLinkElement(linkPair, new Thickness(0, isFirstInRow ? 0 : 9, 0, 0));
+                var linkElement = CreateGameLinkElement(link, new Thickness(0, isFirstInRow ? 0 : 9, 0, 0));
 
                 // 添加到对应的面板
                 if (i < firstRowCount)
