@@ -507,11 +507,11 @@ namespace LordeTo
             contextMenu.Padding = new System.Windows.Forms.Padding(3, 2, 3, 2);  // 增加菜单内边距
             contextMenu.Font = new System.Drawing.Font("Microsoft YaHei UI", 11, System.Drawing.FontStyle.Regular);  // 增大菜单字体
 
-            var showMainWindow = new System.Windows.Forms.ToolStripMenuItem();
-            showMainWindow.Text = "显示主界面";
-            showMainWindow.BackColor = System.Drawing.Color.FromArgb(13, 15, 21);
-            showMainWindow.ForeColor = System.Drawing.Color.White;
-            showMainWindow.Padding = new System.Windows.Forms.Padding(0, 10, 0, 10);  // 增加内部上下padding
+            var showMainWindowMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            showMainWindowMenuItem.Text = "显示主界面";
+            showMainWindowMenuItem.BackColor = System.Drawing.Color.FromArgb(13, 15, 21);
+            showMainWindowMenuItem.ForeColor = System.Drawing.Color.White;
+            showMainWindowMenuItem.Padding = new System.Windows.Forms.Padding(0, 10, 0, 10);  // 增加内部上下padding
             
             var exitMenuItem = new System.Windows.Forms.ToolStripMenuItem();
             exitMenuItem.Text = "退出程序";
@@ -520,7 +520,7 @@ namespace LordeTo
             exitMenuItem.Padding = new System.Windows.Forms.Padding(0, 10, 0, 10);  // 增加内部上下padding
 
             // 鼠标离开事件
-            showMainWindow.MouseLeave += (s, e) => 
+            showMainWindowMenuItem.MouseLeave += (s, e) => 
             { 
                 if (s is System.Windows.Forms.ToolStripMenuItem item)
                 {
@@ -535,7 +535,7 @@ namespace LordeTo
                 }
             };
 
-            showMainWindow.Click += (s, e) =>
+            showMainWindowMenuItem.Click += (s, e) =>
             {
                 // Restoring from the tray clears the closing flag. Without this, OnStateChanged
                 // would hide the window again the next time it is minimised.
@@ -553,7 +553,7 @@ namespace LordeTo
                 Close();
             };
 
-            contextMenu.Items.Add(showMainWindow);
+            contextMenu.Items.Add(showMainWindowMenuItem);
             contextMenu.Items.Add(exitMenuItem);
 
             _notifyIcon.ContextMenuStrip = contextMenu;
