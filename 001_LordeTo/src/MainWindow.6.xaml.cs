@@ -483,10 +483,10 @@ namespace LordeTo
             var iconUri = new Uri("pack://application:,,,/Images/favicon.ico", UriKind.Absolute);
             // A missing icon resource leaves the tray icon without an image, but the icon is still
             // shown. Disposing the stream after building the Icon follows the pattern used here.
-            var iconStream = System.Windows.Application.GetResourceStream(iconUri);
-            if (iconStream != null)
+            var iconResource = System.Windows.Application.GetResourceStream(iconUri);
+            if (iconResource != null)
             {
-                using (var stream = iconStream.Stream)
+                using (var stream = iconResource.Stream)
                 {
                     _notifyIcon.Icon = new System.Drawing.Icon(stream);
                 }
