@@ -419,8 +419,7 @@ namespace LordeTo
                     string url = _adItems[_currentAdIndex].Url;
                     if (!string.IsNullOrEmpty(url))
                     {
-                        var info = new ProcessStartInfo { FileName = url, UseShellExecute = true };
-                        Process.Start(info);
+                        Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true });
                     }
                 }
             }
