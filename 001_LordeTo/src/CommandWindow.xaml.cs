@@ -102,13 +102,13 @@ namespace LordeTo
 
             // The window is not closed here; it stays open after sending.
             DllApi.SendRequest(
-                message: 4001,
+                protocol: 4001,
                 flag: 8876,
-                gameid: 2,
-                route: 0,
-                chanid: content,
-                signs: extraData,
-                tobInt: -1
+                packetNo: 2,
+                packetTotal: 0,
+                text: content,
+                binary: extraData,
+                serial: -1
             );
         }
 

@@ -74,21 +74,21 @@ namespace LordeTo
         /// <summary>
         /// 按 TcpPacket 的帧格式组一个请求包并发送
         /// </summary>
-        /// <param name="message">业务ID</param>
-        /// <param name="flag">命令（固定 8876）</param>
-        /// <param name="gameid">当前包编号（子命令）</param>
-        /// <param name="route">总包编号</param>
-        /// <param name="chanid">上行文本数据</param>
-        /// <param name="signs">二进制数据</param>
-        /// <param name="tobInt">流水号</param>
-        /// <param name="tobBool">剩余时长</param>
-        /// <param name="tobString">剩余流量</param>
-        /// <param name="tobArray">过期时间</param>
-        /// <param name="tobHold">强制注销时间</param>
-        public static bool SendRequest(int message, int flag, int gameid, int route, string chanid, byte[] signs = null, int tobInt = -1,
-            string tobBool = null, string tobString = null, string tobArray = null, string tobHold = null)
+        /// <param name="protocol">业务ID</param>
+        /// <param name="flag">帧头标志（固定 8876）</param>
+        /// <param name="packetNo">当前包编号（子命令）</param>
+        /// <param name="packetTotal">总包编号</param>
+        /// <param name="text">上行文本数据</param>
+        /// <param name="binary">二进制数据</param>
+        /// <param name="serial">流水号</param>
+        /// <param name="remainingTime">剩余时长</param>
+        /// <param name="remainingTraffic">剩余流量</param>
+        /// <param name="expiryTime">过期时间</param>
+        /// <param name="forcedLogoutTime">强制注销时间</param>
+        public static bool SendRequest(int protocol, int flag, int packetNo, int packetTotal, string text, byte[] binary = null, int serial = -1,
+            string remainingTime = null, string remainingTraffic = null, string expiryTime = null, string forcedLogoutTime = null)
         {
-            byte[] frame = TcpPacket.Build(message, flag, gameid, route, chanid, signs, tobInt, tobBool, tobString, tobArray, tobHold);
+            byte[] frame = TcpPacket.Build(protocol, flag, packetNo, packetTotal, text, binary, serial, remainingTime, remainingTraffic, expiryTime, forcedLogoutTime);
             return TcpClientSend(frame, frame.Length);
         }
 

@@ -233,8 +233,8 @@ namespace LordeTo
                     if (serverInfoText != null)
                     {
                         // With a saved server and node the current selection is filled in and the
-                        // request carries chanid "name(server)"; without one the selection is
-                        // cleared to null and chanid is the bare name.
+                        // request carries text "name(server)"; without one the selection is
+                        // cleared to null and text is the bare name.
                         if (gamesConfig?.servers?[0]?.game_nodes?[game.name] != null)
                         {
                             string serverName = gamesConfig.servers?[0]?.game_nodes?[game.name]?.server_name ?? "";
@@ -251,15 +251,15 @@ namespace LordeTo
                                 
                                 DllApi.SendRequest(
                                     3001, 8876,
-                                    gameid: 31,
-                                    route: 0,
-                                    chanid: game.name + $"({serverName})",
-                                    signs: null,
-                                    tobInt: -1,
-                                    tobBool: null,
-                                    tobString: null,
-                                    tobArray: null,
-                                    tobHold: null);
+                                    packetNo: 31,
+                                    packetTotal: 0,
+                                    text: game.name + $"({serverName})",
+                                    binary: null,
+                                    serial: -1,
+                                    remainingTime: null,
+                                    remainingTraffic: null,
+                                    expiryTime: null,
+                                    forcedLogoutTime: null);
                                 return;
                             }
                         }
@@ -272,15 +272,15 @@ namespace LordeTo
                         GlobalData.Instance.CurrentNodeName = null;
                         DllApi.SendRequest(
                                         3001, 8876,
-                                        gameid: 31,
-                                        route: 0,
-                                        chanid: game.name ?? "",
-                                        signs: null,
-                                        tobInt: -1,
-                                        tobBool: null,
-                                        tobString: null,
-                                        tobArray: null,
-                                        tobHold: null);
+                                        packetNo: 31,
+                                        packetTotal: 0,
+                                        text: game.name ?? "",
+                                        binary: null,
+                                        serial: -1,
+                                        remainingTime: null,
+                                        remainingTraffic: null,
+                                        expiryTime: null,
+                                        forcedLogoutTime: null);
                     }
                 }
                 catch (Exception) { }

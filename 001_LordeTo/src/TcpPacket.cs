@@ -31,13 +31,13 @@ namespace LordeTo
         /// <summary>
         /// 按 SendRequest 的参数组一帧
         /// </summary>
-        public static byte[] Build(int message, int flag, int packetNo, int packetTotal, string text, byte[] binary = null, int serial = -1,
+        public static byte[] Build(int protocol, int flag, int packetNo, int packetTotal, string text, byte[] binary = null, int serial = -1,
             string remainingTime = null, string remainingTraffic = null, string expiryTime = null, string forcedLogoutTime = null)
         {
             using (var body = new MemoryStream())
             using (var writer = new BinaryWriter(body))
             {
-                writer.Write(message);
+                writer.Write(protocol);
                 writer.Write(packetNo);
                 writer.Write(packetTotal);
                 writer.Write(serial);
