@@ -118,9 +118,9 @@ namespace LordeTo
                     Application.Current.Dispatcher.Invoke(() =>
                     {
                         var mainWindow = System.Linq.Enumerable.FirstOrDefault(Application.Current.Windows.OfType<MainWindow>());
-                        if (mainWindow?.DelayLabel__C_ != null)
+                        if (mainWindow?.TrafficLabel != null)
                         {
-                            mainWindow.DelayLabel__C_.Text = formattedSize;
+                            mainWindow.TrafficLabel.Text = formattedSize;
                         }
                     });
                 }
@@ -168,9 +168,9 @@ namespace LordeTo
                 Application.Current.Dispatcher.Invoke(() =>
                 {
                     var mainWindow = System.Linq.Enumerable.FirstOrDefault(Application.Current.Windows.OfType<MainWindow>());
-                    if (mainWindow?.DelayLabel__C_ != null)
+                    if (mainWindow?.TrafficLabel != null)
                     {
-                        trafficText = mainWindow.DelayLabel__C_.Text;
+                        trafficText = mainWindow.TrafficLabel.Text;
                     }
                 });
 

@@ -102,11 +102,10 @@ namespace LordeTo
                         delayLabel.Text = "0ms";
                     }
 
-                    // The download counter is the TextBlock named DelayLabel__C_.
-                    var downloadLabel = mainWindow.FindName("DelayLabel__C_") as System.Windows.Controls.TextBlock;
-                    if (downloadLabel != null)
+                    var trafficLabel = mainWindow.FindName("TrafficLabel") as System.Windows.Controls.TextBlock;
+                    if (trafficLabel != null)
                     {
-                        downloadLabel.Text = "0KB";
+                        trafficLabel.Text = "0KB";
                     }
 
                     var gameCardsPanel = mainWindow.FindName("GameCardsPanel") as System.Windows.Controls.WrapPanel;

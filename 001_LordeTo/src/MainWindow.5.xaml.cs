@@ -214,10 +214,10 @@ namespace LordeTo
                         delayLabel.Text = "0ms";
                     }
                     // 重置实时速度显示
-                    var speedLabel = this.FindName("DelayLabel__C_") as System.Windows.Controls.TextBlock;
-                    if (speedLabel != null)
+                    var trafficLabel = this.FindName("TrafficLabel") as System.Windows.Controls.TextBlock;
+                    if (trafficLabel != null)
                     {
-                        speedLabel.Text = "0KB";
+                        trafficLabel.Text = "0KB";
                     }
 
                     // 恢复底部游戏卡片按钮状态 - 将所有"正在加速"按钮重置为"立即加速"

@@ -458,7 +458,7 @@ namespace LordeTo
                 MonthlyCards[0].Duration = config.MonthlyCard.MonthlyDays.ToString();
                 // Bonus keys run "1" to "12" across the three groups in display order: monthly
                 // 1-4, timed 5-8, exclusive 9-12.
-                MonthlyCards[0].BonusDays = TcpClientHandler.GetConfigParam13FromData(config.RawData, "1");
+                MonthlyCards[0].BonusDays = TcpClientHandler.GetBonusDaysFromData(config.RawData, "1");
                 // This is the price normalised to 30 days. For example, 90 for 90 days gives
                 // 90/90*30 = 30. A zero day count gives 0 through SafeDivide.
                 MonthlyCards[0].AveragePrice = SafeDivide(config.MonthlyCard.Monthly, config.MonthlyCard.MonthlyDays) * 30;
@@ -466,18 +466,18 @@ namespace LordeTo
                 MonthlyCards[1].Price = config.MonthlyCard.Quarterly;
                 MonthlyCards[1].OriginalPrice = config.MonthlyCard.Quarterly * 1.5m;
                 MonthlyCards[1].Duration = config.MonthlyCard.QuarterlyDays.ToString();
-                MonthlyCards[1].BonusDays = TcpClientHandler.GetConfigParam13FromData(config.RawData, "2");
+                MonthlyCards[1].BonusDays = TcpClientHandler.GetBonusDaysFromData(config.RawData, "2");
                 MonthlyCards[1].AveragePrice = SafeDivide(config.MonthlyCard.Quarterly, config.MonthlyCard.QuarterlyDays) * 30;
 
                 MonthlyCards[2].Price = config.MonthlyCard.HalfYear;
                 MonthlyCards[2].OriginalPrice = config.MonthlyCard.HalfYear * 1.5m;
                 MonthlyCards[2].Duration = config.MonthlyCard.HalfYearDays.ToString();
-                MonthlyCards[2].BonusDays = TcpClientHandler.GetConfigParam13FromData(config.RawData, "3");
+                MonthlyCards[2].BonusDays = TcpClientHandler.GetBonusDaysFromData(config.RawData, "3");
                 MonthlyCards[2].AveragePrice = SafeDivide(config.MonthlyCard.HalfYear, config.MonthlyCard.HalfYearDays) * 30;
                 MonthlyCards[3].Price = config.MonthlyCard.Yearly;
                 MonthlyCards[3].OriginalPrice = config.MonthlyCard.Yearly * 1.5m;
                 MonthlyCards[3].Duration = config.MonthlyCard.YearlyDays.ToString();
-                MonthlyCards[3].BonusDays = TcpClientHandler.GetConfigParam13FromData(config.RawData, "4");
+                MonthlyCards[3].BonusDays = TcpClientHandler.GetBonusDaysFromData(config.RawData, "4");
                 MonthlyCards[3].AveragePrice = SafeDivide(config.MonthlyCard.Yearly, config.MonthlyCard.YearlyDays) * 30;
             }
 
@@ -487,7 +487,7 @@ namespace LordeTo
                 PointCards[0].OriginalPrice = config.PointCard.Points100 * 1.5m;
                 // Seconds are shown as hours. 7200 seconds gives "2".
                 PointCards[0].Duration = (config.PointCard.Points100Seconds / 3600m).ToString();
-                PointCards[0].BonusDays = TcpClientHandler.GetConfigParam13FromData(config.RawData, "5");
+                PointCards[0].BonusDays = TcpClientHandler.GetBonusDaysFromData(config.RawData, "5");
                 // This is the price per hour. For example, 10 for 7200 seconds gives 10*3600/7200
                 // = 5. Zero seconds gives 0.
                 PointCards[0].AveragePrice = SafeDivide(config.PointCard.Points100 * 3600, config.PointCard.Points100Seconds);
@@ -495,18 +495,18 @@ namespace LordeTo
                 PointCards[1].Price = config.PointCard.Points300;
                 PointCards[1].OriginalPrice = config.PointCard.Points300 * 1.5m;
                 PointCards[1].Duration = (config.PointCard.Points300Seconds / 3600m).ToString();
-                PointCards[1].BonusDays = TcpClientHandler.GetConfigParam13FromData(config.RawData, "6");
+                PointCards[1].BonusDays = TcpClientHandler.GetBonusDaysFromData(config.RawData, "6");
                 PointCards[1].AveragePrice = SafeDivide(config.PointCard.Points300 * 3600, config.PointCard.Points300Seconds);
 
                 PointCards[2].Price = config.PointCard.Points500;
                 PointCards[2].OriginalPrice = config.PointCard.Points500 * 1.5m;
                 PointCards[2].Duration = (config.PointCard.Points500Seconds / 3600m).ToString();
-                PointCards[2].BonusDays = TcpClientHandler.GetConfigParam13FromData(config.RawData, "7");
+                PointCards[2].BonusDays = TcpClientHandler.GetBonusDaysFromData(config.RawData, "7");
                 PointCards[2].AveragePrice = SafeDivide(config.PointCard.Points500 * 3600, config.PointCard.Points500Seconds);
                 PointCards[3].Price = config.PointCard.Points1000;
                 PointCards[3].OriginalPrice = config.PointCard.Points1000 * 1.5m;
                 PointCards[3].Duration = (config.PointCard.Points1000Seconds / 3600m).ToString();
-                PointCards[3].BonusDays = TcpClientHandler.GetConfigParam13FromData(config.RawData, "8");
+                PointCards[3].BonusDays = TcpClientHandler.GetBonusDaysFromData(config.RawData, "8");
                 PointCards[3].AveragePrice = SafeDivide(config.PointCard.Points1000 * 3600, config.PointCard.Points1000Seconds);
             }
 
@@ -515,25 +515,25 @@ namespace LordeTo
                 ExclusiveCards[0].Price = config.Exclusive.Monthly;
                 ExclusiveCards[0].OriginalPrice = config.Exclusive.Monthly * 1.5m;
                 ExclusiveCards[0].Duration = config.Exclusive.MonthlyDays.ToString();
-                ExclusiveCards[0].BonusDays = TcpClientHandler.GetConfigParam13FromData(config.RawData, "9");
+                ExclusiveCards[0].BonusDays = TcpClientHandler.GetBonusDaysFromData(config.RawData, "9");
                 ExclusiveCards[0].AveragePrice = SafeDivide(config.Exclusive.Monthly, config.Exclusive.MonthlyDays) * 30;
 
                 ExclusiveCards[1].Price = config.Exclusive.Quarterly;
                 ExclusiveCards[1].OriginalPrice = config.Exclusive.Quarterly * 1.5m;
                 ExclusiveCards[1].Duration = config.Exclusive.QuarterlyDays.ToString();
-                ExclusiveCards[1].BonusDays = TcpClientHandler.GetConfigParam13FromData(config.RawData, "10");
+                ExclusiveCards[1].BonusDays = TcpClientHandler.GetBonusDaysFromData(config.RawData, "10");
                 ExclusiveCards[1].AveragePrice = SafeDivide(config.Exclusive.Quarterly, config.Exclusive.QuarterlyDays) * 30;
 
                 ExclusiveCards[2].Price = config.Exclusive.HalfYear;
                 ExclusiveCards[2].OriginalPrice = config.Exclusive.HalfYear * 1.5m;
                 ExclusiveCards[2].Duration = config.Exclusive.HalfYearDays.ToString();
-                ExclusiveCards[2].BonusDays = TcpClientHandler.GetConfigParam13FromData(config.RawData, "11");
+                ExclusiveCards[2].BonusDays = TcpClientHandler.GetBonusDaysFromData(config.RawData, "11");
                 ExclusiveCards[2].AveragePrice = SafeDivide(config.Exclusive.HalfYear, config.Exclusive.HalfYearDays) * 30;
 
                 ExclusiveCards[3].Price = config.Exclusive.Yearly;
                 ExclusiveCards[3].OriginalPrice = config.Exclusive.Yearly * 1.5m;
                 ExclusiveCards[3].Duration = config.Exclusive.YearlyDays.ToString();
-                ExclusiveCards[3].BonusDays = TcpClientHandler.GetConfigParam13FromData(config.RawData, "12");
+                ExclusiveCards[3].BonusDays = TcpClientHandler.GetBonusDaysFromData(config.RawData, "12");
                 ExclusiveCards[3].AveragePrice = SafeDivide(config.Exclusive.Yearly, config.Exclusive.YearlyDays) * 30;
             }
 

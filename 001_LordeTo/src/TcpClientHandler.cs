@@ -1610,12 +1610,12 @@ namespace LordeTo
         }
         
         /// <summary>
-        /// 获取配置项的第13个参数（-3字段）
+        /// 获取配置项的赠送天数（-3字段）
         /// </summary>
         /// <param name="data">JSON数据字典</param>
         /// <param name="key">配置项键名</param>
-        /// <returns>第13个参数值（如果存在）</returns>
-        public static string GetConfigParam13FromData(Dictionary<string, object> data, string key)
+        /// <returns>赠送天数文本（如果存在）</returns>
+        public static string GetBonusDaysFromData(Dictionary<string, object> data, string key)
         {
             try
             {
@@ -1975,10 +1975,10 @@ namespace LordeTo
                             delayLabel.Text = "0ms";
                         }
                         
-                        var speedLabel = mainWindow.FindName("DelayLabel__C_") as System.Windows.Controls.TextBlock;
-                        if (speedLabel != null)
+                        var trafficLabel = mainWindow.FindName("TrafficLabel") as System.Windows.Controls.TextBlock;
+                        if (trafficLabel != null)
                         {
-                            speedLabel.Text = "0KB";
+                            trafficLabel.Text = "0KB";
                         }
                         
                         var gameCardsPanel = mainWindow.FindName("GameCardsPanel") as System.Windows.Controls.WrapPanel;
@@ -2214,10 +2214,10 @@ namespace LordeTo
                                     delayLabel.Text = "0ms";
                                 }
                                 
-                                var speedLabel = mainWindow.FindName("DelayLabel__C_") as System.Windows.Controls.TextBlock;
-                                if (speedLabel != null)
+                                var trafficLabel = mainWindow.FindName("TrafficLabel") as System.Windows.Controls.TextBlock;
+                                if (trafficLabel != null)
                                 {
-                                    speedLabel.Text = "0KB";
+                                    trafficLabel.Text = "0KB";
                                 }
                             });
                         }, System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext());

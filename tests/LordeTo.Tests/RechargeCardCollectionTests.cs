@@ -39,10 +39,10 @@ namespace LordeTo.Tests
                 ["mode"] = 3
             };
 
-            Assert.Equal("送3天", TcpClientHandler.GetConfigParam13FromData(data, "1"));
-            Assert.Equal("", TcpClientHandler.GetConfigParam13FromData(data, "2"));
-            Assert.Equal("", TcpClientHandler.GetConfigParam13FromData(data, "mode"));
-            Assert.Equal("", TcpClientHandler.GetConfigParam13FromData(data, "12"));
+            Assert.Equal("送3天", TcpClientHandler.GetBonusDaysFromData(data, "1"));
+            Assert.Equal("", TcpClientHandler.GetBonusDaysFromData(data, "2"));
+            Assert.Equal("", TcpClientHandler.GetBonusDaysFromData(data, "mode"));
+            Assert.Equal("", TcpClientHandler.GetBonusDaysFromData(data, "12"));
         }
     }
 }
