@@ -117,7 +117,7 @@ namespace LordeTo
                     // run on the UI thread, so this runs inline there.
                     Application.Current.Dispatcher.Invoke(() =>
                     {
-                        var mainWindow = System.Linq.Enumerable.FirstOrDefault(Application.Current.Windows.OfType<MainWindow>());
+                        var mainWindow = Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
                         if (mainWindow?.TrafficLabel != null)
                         {
                             mainWindow.TrafficLabel.Text = formattedSize;
@@ -167,7 +167,7 @@ namespace LordeTo
                 // second old; "0B" is sent when no main window is found.
                 Application.Current.Dispatcher.Invoke(() =>
                 {
-                    var mainWindow = System.Linq.Enumerable.FirstOrDefault(Application.Current.Windows.OfType<MainWindow>());
+                    var mainWindow = Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
                     if (mainWindow?.TrafficLabel != null)
                     {
                         trafficText = mainWindow.TrafficLabel.Text;
@@ -226,7 +226,7 @@ namespace LordeTo
                                 {
                                     Application.Current.Dispatcher.Invoke(() =>
                                     {
-                                        var mainWindow = System.Linq.Enumerable.FirstOrDefault(Application.Current.Windows.OfType<MainWindow>());
+                                        var mainWindow = Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
                                         if (mainWindow?.DelayLabel != null)
                                         {
                                             mainWindow.DelayLabel.Text = $"{reply.RoundtripTime}ms";
@@ -237,7 +237,7 @@ namespace LordeTo
                                 {
                                     Application.Current.Dispatcher.Invoke(() =>
                                     {
-                                        var mainWindow = System.Linq.Enumerable.FirstOrDefault(Application.Current.Windows.OfType<MainWindow>());
+                                        var mainWindow = Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
                                         if (mainWindow?.DelayLabel != null)
                                         {
                                             mainWindow.DelayLabel.Text = "-1ms";
@@ -250,7 +250,7 @@ namespace LordeTo
                         {
                             Application.Current.Dispatcher.Invoke(() =>
                             {
-                                var mainWindow = System.Linq.Enumerable.FirstOrDefault(Application.Current.Windows.OfType<MainWindow>());
+                                var mainWindow = Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
                                 if (mainWindow?.DelayLabel != null)
                                 {
                                     mainWindow.DelayLabel.Text = "-1ms";
@@ -263,7 +263,7 @@ namespace LordeTo
                         // IP地址格式不正确或无效
                         Application.Current.Dispatcher.Invoke(() =>
                         {
-                            var mainWindow = System.Linq.Enumerable.FirstOrDefault(Application.Current.Windows.OfType<MainWindow>());
+                            var mainWindow = Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
                             if (mainWindow?.DelayLabel != null)
                             {
                                 mainWindow.DelayLabel.Text = "-1ms";
@@ -275,7 +275,7 @@ namespace LordeTo
                 {
                     Application.Current.Dispatcher.Invoke(() =>
                     {
-                        var mainWindow = System.Linq.Enumerable.FirstOrDefault(Application.Current.Windows.OfType<MainWindow>());
+                        var mainWindow = Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
                         if (mainWindow?.DelayLabel != null)
                         {
                             mainWindow.DelayLabel.Text = "0ms";
@@ -287,7 +287,7 @@ namespace LordeTo
             {
                 Application.Current.Dispatcher.Invoke(() =>
                 {
-                    var mainWindow = System.Linq.Enumerable.FirstOrDefault(Application.Current.Windows.OfType<MainWindow>());
+                    var mainWindow = Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
                     if (mainWindow?.DelayLabel != null)
                     {
                         mainWindow.DelayLabel.Text = "-1ms";

@@ -200,14 +200,14 @@ namespace LordeTo
                 Application.Current.Dispatcher.Invoke(() =>
                 {
                     // 关闭充值弹窗
-                    var rechargeWindow = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<RechargeWindow>(System.Windows.Application.Current.Windows));
+                    var rechargeWindow = System.Windows.Application.Current.Windows.OfType<RechargeWindow>().FirstOrDefault();
                     if (rechargeWindow != null)
                     {
                         rechargeWindow.Close();
                     }
                     
                     // 关闭设置弹窗
-                    var settingsWindow = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<SettingsWindow>(System.Windows.Application.Current.Windows));
+                    var settingsWindow = System.Windows.Application.Current.Windows.OfType<SettingsWindow>().FirstOrDefault();
                     if (settingsWindow != null)
                     {
                         settingsWindow.Close();
@@ -229,7 +229,7 @@ namespace LordeTo
                     }
                     
                     // 重新获取支付二维码
-                    var mainWindowForQRCode = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<MainWindow>(System.Windows.Application.Current.Windows));
+                    var mainWindowForQRCode = System.Windows.Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
                     if (mainWindowForQRCode != null)
                     {
                         // 获取账号信息
@@ -263,7 +263,7 @@ namespace LordeTo
                 Application.Current.Dispatcher.Invoke(() =>
                 {
                     // 关闭充值弹窗
-                    var rechargeWindow = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<RechargeWindow>(System.Windows.Application.Current.Windows));
+                    var rechargeWindow = System.Windows.Application.Current.Windows.OfType<RechargeWindow>().FirstOrDefault();
                     if (rechargeWindow != null)
                     {
                         rechargeWindow.Close();
@@ -284,7 +284,7 @@ namespace LordeTo
                         TimeDisplayTimer.Instance.Stop();
                     }
                     
-                    var mainWindowForQRCode = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<MainWindow>(System.Windows.Application.Current.Windows));
+                    var mainWindowForQRCode = System.Windows.Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
                     if (mainWindowForQRCode != null)
                     {
                         // 获取账号信息
@@ -318,7 +318,7 @@ namespace LordeTo
                 Application.Current.Dispatcher.Invoke(() =>
                 {
                     // 关闭充值弹窗
-                    var rechargeWindow = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<RechargeWindow>(System.Windows.Application.Current.Windows));
+                    var rechargeWindow = System.Windows.Application.Current.Windows.OfType<RechargeWindow>().FirstOrDefault();
                     if (rechargeWindow != null)
                     {
                         rechargeWindow.Close();
@@ -327,7 +327,7 @@ namespace LordeTo
                     // 显示消息
                     Toast.Show(ToastType.Success, message);
                     
-                    var mainWindowForQRCode = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<MainWindow>(System.Windows.Application.Current.Windows));
+                    var mainWindowForQRCode = System.Windows.Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
                     if (mainWindowForQRCode != null)
                     {
                         // 获取账号信息
@@ -361,7 +361,7 @@ namespace LordeTo
                 Application.Current.Dispatcher.Invoke(() =>
                 {
                     // 关闭充值弹窗
-                    var rechargeWindow = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<RechargeWindow>(System.Windows.Application.Current.Windows));
+                    var rechargeWindow = System.Windows.Application.Current.Windows.OfType<RechargeWindow>().FirstOrDefault();
                     if (rechargeWindow != null)
                     {
                         rechargeWindow.Close();
@@ -382,7 +382,7 @@ namespace LordeTo
                         TimeDisplayTimer.Instance.Stop();
                     }
                     
-                    var mainWindowForQRCode = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<MainWindow>(System.Windows.Application.Current.Windows));
+                    var mainWindowForQRCode = System.Windows.Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
                     if (mainWindowForQRCode != null)
                     {
                         // 获取账号信息
@@ -675,7 +675,7 @@ namespace LordeTo
                                         // 更新计时按钮状态
                                         Application.Current.Dispatcher.Invoke(() =>
                                         {
-                                            var mainWindow = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<MainWindow>(System.Windows.Application.Current.Windows));
+                                            var mainWindow = System.Windows.Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
                                             if (mainWindow != null)
                                             {
                                                 var timerButton = mainWindow.FindName("StartTimerButton") as System.Windows.Controls.Button;
@@ -760,7 +760,7 @@ namespace LordeTo
                     CustomMessageBox.Show("帐号在异地登录", "提示", CustomMessageBoxButton.OK, CustomMessageBoxIcon.Warning);
                     
                     // 退出到登录界面
-                    var mainWindow = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<MainWindow>(System.Windows.Application.Current.Windows));
+                    var mainWindow = System.Windows.Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
                     if (mainWindow != null)
                     {
                         mainWindow.ForceLogout();
@@ -1040,7 +1040,7 @@ namespace LordeTo
                     // 切换到UI线程更新界面
                     System.Windows.Application.Current.Dispatcher.Invoke(() =>
                     {
-                        var mainWindow = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<MainWindow>(System.Windows.Application.Current.Windows));
+                        var mainWindow = System.Windows.Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
                         if (mainWindow != null)
                         {
                             var tipsText = mainWindow.FindName("TipsText") as TextBlock;
@@ -1181,7 +1181,7 @@ namespace LordeTo
                         GlobalData.Instance.GameUpun = jsonObject?.game_upun?.ToString() ?? "";
                         
                         // 获取游戏状态提示并显示在TipsText控件上
-                        var mainWindow = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<MainWindow>(System.Windows.Application.Current.Windows));
+                        var mainWindow = System.Windows.Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
                         if (mainWindow != null)
                         {
                             // 更新状态栏显示当前游戏和服务器以及模式
@@ -1495,7 +1495,7 @@ namespace LordeTo
                     if (priceData.TryGetValue("Monthly", out var monthlyValue) && priceData.TryGetValue("PointCards", out var pointCardsValue))
                     {
                         // 查找已打开的RechargeWindow
-                        var rechargeWindow = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<RechargeWindow>(System.Windows.Application.Current.Windows));
+                        var rechargeWindow = System.Windows.Application.Current.Windows.OfType<RechargeWindow>().FirstOrDefault();
                         if (rechargeWindow != null)
                         {
                             // 获取Monthly字段文本控件
@@ -1676,7 +1676,7 @@ namespace LordeTo
                     Application.Current.Dispatcher.Invoke(() =>
                     {
                         // 查找已打开的RechargeWindow
-                        var rechargeWindow = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<RechargeWindow>(System.Windows.Application.Current.Windows));
+                        var rechargeWindow = System.Windows.Application.Current.Windows.OfType<RechargeWindow>().FirstOrDefault();
                         if (rechargeWindow != null)
                         {
                             // 更新游戏名称列表
@@ -1718,7 +1718,7 @@ namespace LordeTo
             // 验证码错误 - 在响应页面显示"验证码错误"
             System.Windows.Application.Current.Dispatcher.Invoke(() =>
             {
-                var loginWindow = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<LoginWindow>(System.Windows.Application.Current.Windows));
+                var loginWindow = System.Windows.Application.Current.Windows.OfType<LoginWindow>().FirstOrDefault();
                 if (loginWindow != null)
                 {
                     // 查找注册界面的响应文本控件
@@ -1736,7 +1736,7 @@ namespace LordeTo
             // 帐号已经被注册 - 在响应页面显示"帐号已经被注册"
             System.Windows.Application.Current.Dispatcher.Invoke(() =>
             {
-                var loginWindow = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<LoginWindow>(System.Windows.Application.Current.Windows));
+                var loginWindow = System.Windows.Application.Current.Windows.OfType<LoginWindow>().FirstOrDefault();
                 if (loginWindow != null)
                 {
                     // 查找注册界面的响应文本控件
@@ -1754,7 +1754,7 @@ namespace LordeTo
             // 密码修改成功 - 在响应页面显示"密码修改成功,请登录"
             System.Windows.Application.Current.Dispatcher.Invoke(() =>
             {
-                var loginWindow = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<LoginWindow>(System.Windows.Application.Current.Windows));
+                var loginWindow = System.Windows.Application.Current.Windows.OfType<LoginWindow>().FirstOrDefault();
                 if (loginWindow != null)
                 {
                     // 查找忘记密码界面的响应文本控件
@@ -1782,7 +1782,7 @@ namespace LordeTo
             // 更新UI界面，显示计时器为正在计时状态
             System.Windows.Application.Current.Dispatcher.Invoke(() =>
             {
-                var mainWindow = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<MainWindow>(System.Windows.Application.Current.Windows));
+                var mainWindow = System.Windows.Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
                 if (mainWindow != null)
                 {
                     // 停止超时计时器（通过反射获取MainWindow的私有字段）
@@ -1824,7 +1824,7 @@ namespace LordeTo
             // 切换到UI线程执行计时器UI更新
             System.Windows.Application.Current.Dispatcher.Invoke(() =>
             {
-                var mainWindow = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<MainWindow>(System.Windows.Application.Current.Windows));
+                var mainWindow = System.Windows.Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
                 if (mainWindow != null)
                 {
                     // 停止超时计时器（通过反射获取MainWindow的私有字段）
@@ -1873,7 +1873,7 @@ namespace LordeTo
                 // 切换到UI线程执行计时器UI更新
                 System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 {
-                    var mainWindow = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<MainWindow>(System.Windows.Application.Current.Windows));
+                    var mainWindow = System.Windows.Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
                     if (mainWindow != null)
                     {
                         // 停止超时计时器（通过反射获取MainWindow的私有字段）
@@ -1899,7 +1899,7 @@ namespace LordeTo
             {
                 await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () =>
                 {
-                    var mainWindow = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<MainWindow>(System.Windows.Application.Current.Windows));
+                    var mainWindow = System.Windows.Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
                     if (mainWindow != null)
                     {
                         mainWindow.StopProgressTimer();
@@ -2044,7 +2044,7 @@ namespace LordeTo
             {
                 System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 {
-                    var commandWindow = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<CommandWindow>(System.Windows.Application.Current.Windows));
+                    var commandWindow = System.Windows.Application.Current.Windows.OfType<CommandWindow>().FirstOrDefault();
                     if (commandWindow != null)
                     {
                         commandWindow.SetHint("您已经兑换过其它口令了噢");
@@ -2068,7 +2068,7 @@ namespace LordeTo
                 
                 System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 {
-                    var commandWindow = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<CommandWindow>(System.Windows.Application.Current.Windows));
+                    var commandWindow = System.Windows.Application.Current.Windows.OfType<CommandWindow>().FirstOrDefault();
                     if (commandWindow != null)
                     {
                         commandWindow.SetHint(message);
@@ -2083,7 +2083,7 @@ namespace LordeTo
                         TimeDisplayTimer.Instance.Stop();
                     }
                     
-                    var mainWindowForQRCode = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<MainWindow>(System.Windows.Application.Current.Windows));
+                    var mainWindowForQRCode = System.Windows.Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
                     if (mainWindowForQRCode != null)
                     {
                         if (GlobalData.Instance.UserInfo != null)
@@ -2110,7 +2110,7 @@ namespace LordeTo
             {
                 System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 {
-                    var commandWindow = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<CommandWindow>(System.Windows.Application.Current.Windows));
+                    var commandWindow = System.Windows.Application.Current.Windows.OfType<CommandWindow>().FirstOrDefault();
                     if (commandWindow != null)
                     {
                         commandWindow.SetHint("没有找到该口令");
@@ -2159,7 +2159,7 @@ namespace LordeTo
             {
                 System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 {
-                    var mainWindow = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<MainWindow>(System.Windows.Application.Current.Windows));
+                    var mainWindow = System.Windows.Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
                     if (mainWindow != null)
                     {
                         mainWindow.StopProgressTimer();
