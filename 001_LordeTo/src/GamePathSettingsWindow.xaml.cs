@@ -7,11 +7,6 @@ namespace LordeTo
 {
     public partial class GamePathSettingsWindow : Window
     {
-        /// <summary>
-        /// Path of the games config file; this class reads and writes through ConfigManager
-        /// instead, so the field is never assigned here.
-        /// </summary>
-        private string _configFilePath;
         private string _currentGameName;
         private string _gamePath;
         /// <summary>

@@ -31,7 +31,6 @@ using Rectangle = System.Drawing.Rectangle;
 using System.Threading;
 using Formatting = Newtonsoft.Json.Formatting;
 using System.Diagnostics.CodeAnalysis;
-using System.Windows.Threading;
 
 namespace LordeTo
 {

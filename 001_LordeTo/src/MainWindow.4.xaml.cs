@@ -77,7 +77,7 @@ namespace LordeTo
                     LoadMoreApiGames();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // 不显示 MessageBox，避免阻塞标题栏显示
                 _apiGames = new List<ApiGame>();

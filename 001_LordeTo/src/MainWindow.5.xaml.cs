@@ -160,7 +160,7 @@ namespace LordeTo
                             }
                         }
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                     }
 

@@ -501,9 +501,6 @@ namespace LordeTo
         /// </summary>
         private void LogStatus(string message)
         {
-            // The formatted line is not used; subscribers get only the bare message through
-            // OnStatusChanged.
-            var logMessage = $"[PipeListener] {DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} - {message}";
             OnStatusChanged?.Invoke(message);
         }
 
@@ -512,7 +509,6 @@ namespace LordeTo
         /// </summary>
         private void LogError(string message)
         {
-            var logMessage = $"[PipeListener ERROR] {DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} - {message}";
             OnError?.Invoke(message);
         }
 
