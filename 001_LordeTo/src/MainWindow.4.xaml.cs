@@ -71,7 +71,7 @@ namespace LordeTo
                     string json = httpClient.GetStringAsync("http://api.gamecatalog.example/all_game/data1.js").Result;
                     _apiGames = JsonConvert.DeserializeObject<List<ApiGame>>(json);
                     
-                    // 初始化过滤后的游戏列表（默认为全部游戏，cd=2）
+                    // 初始化过滤后的游戏列表（按当前分类，初始为热门游戏，cd=1）
                     _filteredApiGames = _apiGames.Where(g => g.cd == _currentCategory).ToList();
                     
                     LoadMoreApiGames();
