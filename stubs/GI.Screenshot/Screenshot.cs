@@ -1,5 +1,5 @@
 // Stand-in for the GI.Screenshot library, which no package registry serves. It holds only the
-// member 002_screenshot calls: a capture of the whole virtual screen, taken for real with
+// member the screenshot project calls: a capture of the whole virtual screen, taken for real with
 // System.Drawing and handed back as a WPF BitmapSource.
 using System;
 using System.Drawing;

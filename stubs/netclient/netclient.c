@@ -1,6 +1,6 @@
 /*
- * netclient.dll - stand-in for the native networking library of 001_LordeTo, which is served
- * nowhere. It is written from the calls in 001_LordeTo/src/DllApi.cs alone; nothing in it comes
+ * netclient.dll - stand-in for the native networking library of LordeTo, which is served
+ * nowhere. It is written from the calls in LordeTo/src/DllApi.cs alone; nothing in it comes
  * from the maker's library. It exports exactly what DllApi imports:
  *   TcpClientStart, TcpClientSend         a TCP client that delivers whole frames (TcpPacket.cs)
  *   StartThreadPool, SubmitTask,
