@@ -810,7 +810,7 @@ namespace LordeTo
                                                 selectedGame,
                                                 selectedServerOriginal,
                                                 realAmount,
-                                                currentTimeStamp); ;
+                                                currentTimeStamp);
                         }
                         else
                         {
@@ -838,7 +838,7 @@ namespace LordeTo
                                                 selectedGame,
                                                 selectedServerOriginal,
                                                 amount,
-                                                currentTimeStamp); ;
+                                                currentTimeStamp);
                         }
                         else
                         {
